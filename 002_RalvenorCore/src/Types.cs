@@ -1,0 +1,14 @@
+namespace Ralvenor.Core
+{
+    /// <summary>Release identifier.</summary>
+    public static class Version { public const string Text = "0.7.0-ralvenor.7"; }
+
+    /// <summary>
+    /// Assistant command-line programs this code can launch.
+    /// </summary>
+    public enum Provider { Claude, Codex, Agy }
+    /// <summary>
+    /// Result of a permission decision: allow, ask the person, or refuse.
+    /// </summary>
+    public enum Verdict { Ok, Confirm, Deny }
+}
