@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Ralvenor.Core
 {
-    public sealed class ImportKind
+    public sealed partial class ImportKind
     {
         public string Command, Title, Subtitle, Header, DefaultLayer;
         /// <summary>The groups that go to the first service, in order.</summary>
@@ -47,7 +47,7 @@ namespace Ralvenor.Core
         public static readonly ImportKind[] All = { Parcels, Plans, Buildings, Roads, Contours };
     }
 
-    public sealed class ImportOptions
+    public sealed partial class ImportOptions
     {
         public MapImport.Place Place = MapImport.Place.View;
         public bool Pick, Include996;

@@ -264,7 +264,7 @@ namespace Ralvenor.Core {
                     return Response(id, Json.Obj(
                         "protocolVersion", ver,
                         "capabilities", Json.Obj("tools", Json.Obj("listChanged", false)),
-                        "serverInfo", Json.Obj("name", "ralvenor", "title", "ParametriCAD for AutoCAD", "version", "0.7.0-ralvenor.12"),
+                        "serverInfo", Json.Obj("name", "ralvenor", "title", "ParametriCAD for AutoCAD", "version", Version.Text),
                         "instructions", Instructions));
                 }
                 case "ping": return Response(id, Json.Obj());
