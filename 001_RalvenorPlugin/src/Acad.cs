@@ -287,14 +287,14 @@ namespace Ralvenor.Plugin
             // The same one judgement as the tools (Ralvenor.Core.CommandGuard):
             // anything that sends a line to AutoCAD, this one above all, is checked the same way.
             var verdict = CommandGuard.Check(text, out string why);
-            // NeedsConfirmation becomes Allowed only when Confirm exists and returns true. With no
+            // Confirm becomes Ok only when Confirm exists and returns true. With no
             // Confirm, the line is refused.
-            if (verdict == Verdict.NeedsConfirmation && Confirm != null && Confirm(text))
-                verdict = Verdict.Allowed;
-            if (verdict != Verdict.Allowed)
+            if (verdict == Verdict.Confirm && Confirm != null && Confirm(text))
+                verdict = Verdict.Ok;
+            if (verdict != Verdict.Ok)
             {
                 Log.Write("ai: command_line refused (" + why + ")");
-                throw new ToolFailed(verdict == Verdict.NeedsConfirmation
+                throw new ToolFailed(verdict == Verdict.Confirm
                     ? "The person did not approve this AutoLISP. Use plain AutoCAD commands."
                     : why);
             }

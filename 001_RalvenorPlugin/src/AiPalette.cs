@@ -71,7 +71,7 @@ internal static class AiPalette
             // Separate try, so a failed rule removal doesn't skip removing the MCP entry.
             try
             {
-                var exe = Core.Spawn.Find(Core.Ai.Program(Core.Provider.Gemini));
+                var exe = Core.Spawn.Find(Core.Ai.Program(Core.Provider.Antigravity));
                 // If the program isn't found, the MCP removal is skipped.
                 if (exe != null)
                     Core.Spawn.Run(exe, new List<string> { "mcp", "remove", "ralvenor" }, 30000);
