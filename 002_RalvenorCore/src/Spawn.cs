@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -70,6 +72,117 @@ namespace Ralvenor.Core
                 catch (UnauthorizedAccessException) { return null; }
             }
             return null;
+        }
+
+        /// <summary>
+        /// A program on this process's PATH (then, on Windows, the PATH the person's settings hold
+        /// now, so a tool installed while AutoCAD runs is found), through the three-argument Find.
+        /// </summary>
+        public static string Find(string program)
+        {
+            var dirs = new List<string>((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                foreach (var target in new[] { EnvironmentVariableTarget.User, EnvironmentVariableTarget.Machine })
+                    dirs.AddRange(Environment.ExpandEnvironmentVariables(Environment.GetEnvironmentVariable("PATH", target) ?? "").Split(';'));
+            var found = Find(program, string.Join(";", dirs), Environment.GetEnvironmentVariable("LOCALAPPDATA"));
+            if (found != null || Environment.OSVersion.Platform == PlatformID.Win32NT) return found;
+            // Outside Windows a program carries no extension: the bare name, in PATH order.
+            return dirs.Where(d => d.Trim().Length > 0).Select(d => Path.Combine(d.Trim(), program)).FirstOrDefault(File.Exists);
+        }
+
+        /// <summary>
+        /// Runs a program to its end and gives (exit code, what it wrote on both outputs). Exit is -1
+        /// when it cannot start or is still running after timeoutMs; it is then stopped with
+        /// everything it started. Each output line also goes to onLine as it comes. Standard input
+        /// is closed at once, so nothing waits for an answer nobody gives.
+        /// </summary>
+        /// <param name="consoleEncoding">For Windows console programs (PowerShell, winget), which
+        /// write in the console's OEM code page when their output is redirected; the assistant CLIs
+        /// write UTF-8.</param>
+        public static ValueTuple<int, string> Run(string program, IList<string> args, int timeoutMs,
+            IDictionary<string, string> env = null, Action<string> onLine = null, bool consoleEncoding = false)
+        {
+            var output = new StringBuilder();
+            Process p;
+            try
+            {
+                var line = CommandLine(program, args);
+                var encoding = consoleEncoding
+                    ? Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage)
+                    : new UTF8Encoding(false);
+                var si = new ProcessStartInfo(line.Key, line.Value)
+                {
+                    UseShellExecute = false, CreateNoWindow = true,
+                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                    StandardOutputEncoding = encoding, StandardErrorEncoding = encoding,
+                };
+                if (env != null) foreach (var kv in env) si.EnvironmentVariables[kv.Key] = kv.Value;
+                p = Process.Start(si);
+            }
+            catch (Exception e) when (e is Win32Exception || e is InvalidOperationException || e is ArgumentException
+                                      || e is IOException || e is NotSupportedException)
+            {
+                return (-1, e.Message);
+            }
+            using (p)
+            {
+                try { p.StandardInput.Close(); }
+                catch (IOException) { /* it has already gone */ }
+                // Both outputs land in one text, line by line, in the order they arrive.
+                DataReceivedEventHandler take = (s, e) =>
+                {
+                    if (e.Data == null) return;
+                    lock (output)
+                    {
+                        output.AppendLine(e.Data);
+                        onLine?.Invoke(e.Data);
+                    }
+                };
+                p.OutputDataReceived += take;
+                p.ErrorDataReceived += take;
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                if (!p.WaitForExit(timeoutMs))
+                {
+                    Kill(p.Id);
+                    lock (output) return (-1, output.ToString());
+                }
+                // The second wait returns once both outputs have been read to their end.
+                p.WaitForExit();
+                lock (output) return (p.ExitCode, output.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Stops a process and every process it started: the Stop button, and a Run past its time.
+        /// </summary>
+        public static void Kill(int pid)
+        {
+            var tree = new List<int> { pid };
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                // taskkill /T takes the tool together with what it started (cmd, node, Ralvenor.Mcp.exe).
+                if (Run(Path.Combine(Environment.SystemDirectory, "taskkill.exe"),
+                        new[] { "/PID", pid.ToString(CultureInfo.InvariantCulture), "/T", "/F" }, 10000).Item1 == 0)
+                    return;
+            }
+            else
+            {
+                // Without taskkill the tree comes from ps (process, parent), walked down from pid.
+                var pairs = Run("ps", new[] { "-e", "-o", "pid=,ppid=" }, 10000).Item2
+                    .Split('\n').Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Where(f => f.Length == 2 && f.All(x => x.All(char.IsDigit)))
+                    .Select(f => new { Id = int.Parse(f[0]), Parent = int.Parse(f[1]) }).ToList();
+                for (int i = 0; i < tree.Count; i++)
+                    tree.AddRange(pairs.Where(x => x.Parent == tree[i] && !tree.Contains(x.Id)).Select(x => x.Id));
+            }
+            foreach (var id in tree)
+            {
+                try { using (var p = Process.GetProcessById(id)) p.Kill(); }
+                catch (ArgumentException) { /* already gone */ }
+                catch (InvalidOperationException) { /* ended meanwhile */ }
+                catch (Win32Exception) { /* not ours to stop */ }
+            }
         }
 
         /// <summary>
