@@ -5,6 +5,10 @@ namespace Ralvenor.Plugin
 {
     static class Ui
     {
+        /// <summary>The drawing the person is working in, or null when none is open.</summary>
+        public static Autodesk.AutoCAD.ApplicationServices.Document AcadDoc() =>
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+
         /// <summary>
         /// A right-to-left information box titled ParametriCAD.
         /// </summary>
