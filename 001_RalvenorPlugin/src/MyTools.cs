@@ -29,7 +29,7 @@ namespace Ralvenor.Plugin
             Guard();
         }
 
-        public static List<SavedTool> List() => ToolStore.List().ToList();
+        public static List<SavedTool> List() => ToolStore.List();
 
         /// <summary>
         /// Whether AutoCAD already answers to this name: one of its own commands, a loaded
@@ -51,13 +51,11 @@ namespace Ralvenor.Plugin
         }
 
         /// <summary>
-        /// Checked again here, whatever the palette showed, then saved and loaded in every open
-        /// drawing. A refusal throws with the reason.
+        /// Saved and loaded in every open drawing. ToolStore checks the code again, whatever the
+        /// palette showed, and a refusal throws with the reason.
         /// </summary>
         public static SavedTool Save(string name, string code, string explanation)
         {
-            string problem = Lisp.Check(name, code);
-            if (problem != null) throw new InvalidOperationException(problem);
             var tool = ToolStore.Save(name, code, explanation);
             foreach (Document d in AcApp.DocumentManager) Load(d, new[] { tool });
             Guard();
@@ -85,7 +83,7 @@ namespace Ralvenor.Plugin
             if (doc == null) return;
             // AutoLISP reads a backslash in a string as an escape; forward slashes need none.
             foreach (var t in tools.Where(t => t.Intact))
-                doc.SendStringToExecute("(load \"" + ToolStore.FilePath(t).Replace('\\', '/') + "\") ", false, false, false);
+                doc.SendStringToExecute("(load \"" + ToolStore.LispFile(t.Name).Replace('\\', '/') + "\") ", false, false, false);
         }
 
         /// <summary>Every saved name counts as ours while it runs, intact or not.</summary>

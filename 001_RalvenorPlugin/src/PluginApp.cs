@@ -1,4 +1,6 @@
 using System;
+// AutoCAD's Runtime namespace has an Exception too: a plain catch means any exception.
+using Exception = System.Exception;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.Runtime;
 using Ralvenor.Core;
