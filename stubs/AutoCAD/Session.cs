@@ -147,7 +147,7 @@ namespace AutoCAD.StandIn
         readonly StringBuilder pending = new StringBuilder();
         readonly List<string> running = new List<string>();
         readonly Dictionary<string, string> defuns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        bool inLisp;
+        bool inLisp, lineEnded;
 
         public CommandLine(Document doc) { this.doc = doc; }
 
@@ -185,6 +185,7 @@ namespace AutoCAD.StandIn
             else token = new string(pending.ToString().TakeWhile(c => !char.IsWhiteSpace(c) && c != '\u0003').ToArray());
             pending.Remove(0, token.Length);
             // The space or Enter that ended a command name is spent with it.
+            lineEnded = token[0] != '(' && pending.Length > 0 && pending[0] == '\n';
             if (token[0] != '(' && pending.Length > 0 && (pending[0] == ' ' || pending[0] == '\n')) pending.Remove(0, 1);
             return token;
         }
@@ -197,6 +198,7 @@ namespace AutoCAD.StandIn
 
         void RestOfLine()
         {
+            if (lineEnded) return;
             var s = pending.ToString();
             int end = s.IndexOf('\n');
             pending.Remove(0, end < 0 ? s.Length : end + 1);
