@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.Colors
         ByBlock = 0xC1,
         ByColor = 0xC2,
         ByAci = 0xC3,
-        None = 0xC8,
     }
 
     public sealed class Color
@@ -38,19 +37,12 @@ namespace Autodesk.AutoCAD.Colors
         public ColorMethod ColorMethod { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public byte Red => red;
         public byte Green => green;
         public byte Blue => blue;
 
         /// <summary>The index; for a true colour, the index of the nearest colour.</summary>
         public short ColorIndex => ColorMethod == ColorMethod.ByColor ? Nearest(red, green, blue) : index;
-
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(red, green, blue);
-
-        public override string ToString() =>
-            IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : IsByAci ? index.ToString() : red + "," + green + "," + blue;
 
         /// <summary>
         /// The RGB of an ACI colour. 1–9 are fixed; 10–249 run through 24 hues, each in five

@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [AttributeUsage(AttributeTargets.Field)]
     sealed class OwnedAttribute : Attribute { }
 
-    public abstract class DBObject : RXObject, IDisposable
+    public abstract class DBObject : RXObject
     {
         internal Database db;
         internal long handle;
@@ -25,9 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId ObjectId => db == null ? ObjectId.Null : new ObjectId(db, handle);
         public Handle Handle => new Handle(handle);
-        public Database Database => db;
-        public ObjectId OwnerId => owner;
-        public bool IsErased => erased;
 
         public void Erase() => Erase(true);
 
@@ -43,8 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>From read to write: the transaction remembers the object as it was.</summary>
         public void UpgradeOpen() => db?.TransactionManager.Touch(this);
-        public void DowngradeOpen() { }
-        public void Dispose() { }
 
         /// <summary>Called once the object has joined a drawing.</summary>
         internal virtual void Appended() { }
@@ -86,7 +81,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [Owned] internal List<ObjectId> records = new List<ObjectId>();
 
         public bool Has(string key) => Find(key) != null;
-        public bool Has(ObjectId id) => records.Contains(id) && !id.IsErased;
 
         public ObjectId this[string key] => Find(key)?.ObjectId ?? throw new Exception(ErrorStatus.KeyNotFound);
 
@@ -160,7 +154,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsLayout => Name.Equals(ModelSpace, StringComparison.OrdinalIgnoreCase)
             || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
-        public bool HasAttributeDefinitions => entities.Any(id => id.Object is AttributeDefinition a && !a.erased);
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -203,7 +196,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public ObjectId LinetypeObjectId { get; set; }
         public string Description { get; set; } = "";
@@ -218,7 +210,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
-        public double TextSize { get; set; }
     }
 
     [DxfName("LTYPE")]
@@ -227,9 +218,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal List<double> dashes = new List<double>();
 
         public string AsciiDescription { get; set; } = "";
-        public int NumDashes => dashes.Count;
-        public double PatternLength => dashes.Sum(Math.Abs);
-        public double DashLengthAt(int index) => dashes[index];
     }
 
     [DxfName("VIEW")]
@@ -272,13 +260,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             db.TransactionManager.Touch(this);
             var moved = new HashSet<ObjectId>(entityIds);
             order = entityIds.Concat(Current().Where(id => !moved.Contains(id))).ToList();
-        }
-
-        public void MoveToTop(ObjectIdCollection entityIds)
-        {
-            db.TransactionManager.Touch(this);
-            var moved = new HashSet<ObjectId>(entityIds);
-            order = Current().Where(id => !moved.Contains(id)).Concat(entityIds).ToList();
         }
 
         /// <summary>The places these entities hold are refilled with them in the order given; the others stay put.</summary>

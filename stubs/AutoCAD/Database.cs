@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum MeasurementValue { English = 0, Metric = 1 }
 
-    public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2, XrefMangleName = 3, MangleName = 4 }
+    public enum DuplicateRecordCloning { Ignore = 1, Replace = 2 }
 
     /// <summary>An object's name in its drawing: a number written in hex, unique per drawing.</summary>
     public struct Handle
@@ -56,20 +56,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public static ObjectId Null => default(ObjectId);
         public bool IsNull => db == null;
-        public bool IsValid => Object != null;
         public bool IsErased => Object?.erased ?? false;
         public Handle Handle => new Handle(handle);
-        public Database Database => db;
-        public RXClass ObjectClass => Object?.GetRXClass();
 
         internal DBObject Object => db?.Find(handle);
-
-        /// <summary>Opens the object through the drawing's newest transaction.</summary>
-        public DBObject GetObject(OpenMode mode)
-        {
-            var tr = db?.TransactionManager.TopTransaction ?? throw new Exception(ErrorStatus.NoDatabase);
-            return tr.GetObject(this, mode);
-        }
 
         public bool Equals(ObjectId other) => db == other.db && handle == other.handle;
         public override bool Equals(object o) => o is ObjectId id && Equals(id);
@@ -102,7 +92,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Nothing yet: the first point added becomes both corners.</summary>
         internal static Extents3d Empty => new Extents3d(new Point3d(1e20, 1e20, 1e20), new Point3d(-1e20, -1e20, -1e20));
         internal bool IsEmpty => MinPoint.X > MaxPoint.X;
-        public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
     }
 
     public class ObjectEventArgs : EventArgs
@@ -138,7 +127,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public TransactionManager TransactionManager { get; }
-        public string Filename { get; internal set; } = "";
         public UnitsValue Insunits { get; set; }
         public MeasurementValue Measurement { get; set; }
         /// <summary>True while model space is the current space.</summary>
@@ -149,10 +137,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyleTableId => textStyleTable;
         public ObjectId LinetypeTableId => linetypeTable;
         public ObjectId LayerZero => Record(layerTable, "0");
-        public ObjectId ByLayerLinetype => Record(linetypeTable, "ByLayer");
-        public ObjectId ByBlockLinetype => Record(linetypeTable, "ByBlock");
-        public ObjectId ContinuousLinetype => Record(linetypeTable, "Continuous");
-        public ObjectId Textstyle => Record(textStyleTable, "Standard");
+        internal ObjectId ByLayerLinetype => Record(linetypeTable, "ByLayer");
+        internal ObjectId ContinuousLinetype => Record(linetypeTable, "Continuous");
+        internal ObjectId Textstyle => Record(textStyleTable, "Standard");
         public ObjectId CurrentSpaceId => Record(blockTable, TileMode ? BlockTableRecord.ModelSpace : BlockTableRecord.PaperSpace);
 
         /// <summary>The current layer: new objects go on it.</summary>
@@ -194,12 +181,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!objects.ContainsKey(objHandle.Value)) throw new Exception(ErrorStatus.UnknownHandle);
             return new ObjectId(this, objHandle.Value);
-        }
-
-        public bool TryGetObjectId(Handle handle, out ObjectId id)
-        {
-            id = objects.ContainsKey(handle.Value) ? new ObjectId(this, handle.Value) : ObjectId.Null;
-            return !id.IsNull;
         }
 
         /// <summary>Handles below this one are kept for objects read from a file.</summary>
@@ -269,7 +250,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!File.Exists(fileName)) throw new Exception(ErrorStatus.FileNotFound);
             var skipped = DxfReader.Read(this, fileName);
-            Filename = fileName;
             UpdateExt(true);
             // The log tells what the reader passed over, one kind a line.
             if (logFilename != null)
@@ -277,15 +257,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>A .dwg is AutoCAD's own binary format, which nothing here can read.</summary>
-        public void ReadDwgFile(string fileName, FileShare mode, bool allowCPConversion, string password)
+        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
             if (!File.Exists(fileName)) throw new Exception(ErrorStatus.FileNotFound);
             throw new Exception(ErrorStatus.NotImplementedYet,
                 "A .dwg can't be read by the AutoCAD stand-in: save the drawing as .dxf (" + Path.GetFileName(fileName) + ")");
         }
-
-        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) =>
-            ReadDwgFile(fileName, FileShare.Read, allowCPConversion, password);
 
         /// <summary>Lets go of the file read; every reader here has read it whole and holds nothing open.</summary>
         public void CloseInput(bool closeFile) { }
@@ -300,7 +277,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DuplicateRecordCloning cloning, bool deferTranslation)
         {
             var owner = id.Object ?? throw new Exception(ErrorStatus.NullObjectId);
-            mapping.DestinationDatabase = id.db;
             var cloner = new Cloner(id.db, mapping, cloning);
             foreach (ObjectId source in identifiers)
             {
@@ -339,20 +315,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
+    public enum FileOpenMode { OpenForReadAndAllShare = 3 }
 
     /// <summary>What one source object became in the destination drawing.</summary>
     public struct IdPair
     {
-        public IdPair(ObjectId key, ObjectId value, bool isCloned, bool isPrimary, bool isOwnerXlated)
+        internal IdPair(ObjectId key, ObjectId value, bool isCloned, bool isPrimary)
         {
-            Key = key; Value = value; IsCloned = isCloned; IsPrimary = isPrimary; IsOwnerXlated = isOwnerXlated;
+            Key = key; Value = value; IsCloned = isCloned; IsPrimary = isPrimary;
         }
         public ObjectId Key { get; }
         public ObjectId Value { get; }
+        /// <summary>False where a record of the same name was there already and kept.</summary>
         public bool IsCloned { get; }
+        /// <summary>True for the objects asked for, false for what came along with them.</summary>
         public bool IsPrimary { get; }
-        public bool IsOwnerXlated { get; }
     }
 
     /// <summary>Source objects and their copies, as a clone made them.</summary>
@@ -360,14 +337,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly Dictionary<ObjectId, IdPair> pairs = new Dictionary<ObjectId, IdPair>();
 
-        public Database DestinationDatabase { get; internal set; }
-        public IdPair this[ObjectId key] => Lookup(key);
+        public IdPair this[ObjectId key] => pairs.TryGetValue(key, out var p) ? p : throw new Exception(ErrorStatus.KeyNotFound);
 
-        public IdPair Lookup(ObjectId key) =>
-            pairs.TryGetValue(key, out var p) ? p : throw new Exception(ErrorStatus.KeyNotFound);
-
-        public bool Contains(ObjectId key) => pairs.ContainsKey(key);
-        public void Add(IdPair pair) => pairs[pair.Key] = pair;
+        internal bool Contains(ObjectId key) => pairs.ContainsKey(key);
+        internal void Add(IdPair pair) => pairs[pair.Key] = pair;
         public IEnumerator GetEnumerator() => pairs.Values.GetEnumerator();
         public void Dispose() { }
     }
@@ -401,7 +374,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     || record is BlockTableRecord b && b.IsLayout);
                 if (keep)
                 {
-                    map.Add(new IdPair(source.ObjectId, existing.ObjectId, false, primary, true));
+                    map.Add(new IdPair(source.ObjectId, existing.ObjectId, false, primary));
                     return existing.ObjectId;
                 }
                 var copy = Fresh(source);
@@ -435,7 +408,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         ObjectId Finish(DBObject source, DBObject copy, bool primary)
         {
-            map.Add(new IdPair(source.ObjectId, copy.ObjectId, true, primary, true));
+            map.Add(new IdPair(source.ObjectId, copy.ObjectId, true, primary));
             foreach (var f in DBObject.FieldsOf(copy.GetType()))
             {
                 if (f.Name == nameof(DBObject.owner)) continue;
@@ -545,8 +518,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database db) { Database = db; }
 
         internal Database Database { get; }
-        public Transaction TopTransaction => stack.Count == 0 ? null : stack[stack.Count - 1];
-        public int NumberOfActiveTransactions => stack.Count;
+        internal Transaction TopTransaction => stack.Count == 0 ? null : stack[stack.Count - 1];
 
         public Transaction StartTransaction() => Push(new Transaction(this));
         public OpenCloseTransaction StartOpenCloseTransaction() => (OpenCloseTransaction)Push(new OpenCloseTransaction(this));
@@ -572,12 +544,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.Record(db.BlockTableId, BlockTableRecord.ModelSpace);
-        public static ObjectId GetBlockPaperSpaceId(Database db) => db.Record(db.BlockTableId, BlockTableRecord.PaperSpace);
-    }
-
-    public static class HostApplicationServices
-    {
-        /// <summary>The drawing that names (layers, styles) resolve in when an object has none yet.</summary>
-        public static Database WorkingDatabase { get; set; }
     }
 }

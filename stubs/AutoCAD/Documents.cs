@@ -13,7 +13,7 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DocumentLockMode { NotLocked = 0, AutoWrite = 1, ProtectedAutoWrite = 2, Read = 4, Write = 8, ExclusiveWrite = 16 }
+    public enum DocumentLockMode { NotLocked = 0, Write = 8 }
 
     public sealed class CommandEventArgs : EventArgs
     {
@@ -44,20 +44,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         readonly bool release;
 
-        internal DocumentLockModeChangedEventArgs(Document document, string globalCommandName,
-            DocumentLockMode previous, DocumentLockMode current, bool release)
+        internal DocumentLockModeChangedEventArgs(string globalCommandName, bool release)
         {
-            Document = document; GlobalCommandName = globalCommandName;
-            MyPreviousMode = previous; MyCurrentMode = current; CurrentMode = current;
+            GlobalCommandName = globalCommandName;
             this.release = release;
         }
 
-        public Document Document { get; }
         /// <summary>The command taking the lock; "#" before it when the lock is given back.</summary>
         public string GlobalCommandName { get; }
-        public DocumentLockMode MyPreviousMode { get; }
-        public DocumentLockMode MyCurrentMode { get; }
-        public DocumentLockMode CurrentMode { get; }
         internal bool Vetoed { get; private set; }
 
         public void Veto()
@@ -71,9 +65,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class SystemVariableChangedEventArgs : EventArgs
     {
-        internal SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
+        internal SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
@@ -85,13 +78,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal DocumentCollection() { }
 
-        public Document MdiActiveDocument { get; set; }
-        public int Count => documents.Count;
+        public Document MdiActiveDocument { get; private set; }
         public IEnumerator GetEnumerator() => documents.ToList().GetEnumerator();
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentLockModeChangedEventHandler DocumentLockModeChanged;
 
         internal void Opened(Document doc)
@@ -104,8 +95,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void Activate(Document doc)
         {
             MdiActiveDocument = doc;
-            HostApplicationServices.WorkingDatabase = doc?.Database;
-            if (doc != null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
         }
 
         internal void Closing(Document doc)
@@ -116,9 +105,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
 
         /// <summary>Tells the handlers; true when one of them vetoed.</summary>
-        internal bool LockChanged(Document doc, string name, DocumentLockMode previous, DocumentLockMode current, bool release)
+        internal bool LockChanged(string name, bool release)
         {
-            var e = new DocumentLockModeChangedEventArgs(doc, name, previous, current, release);
+            var e = new DocumentLockModeChangedEventArgs(name, release);
             DocumentLockModeChanged?.Invoke(this, e);
             return e.Vetoed;
         }
@@ -127,29 +116,22 @@ namespace Autodesk.AutoCAD.ApplicationServices
     /// <summary>A document's lock; disposing gives it back.</summary>
     public sealed class DocumentLock : IDisposable
     {
-        readonly Document doc;
         readonly string name;
         bool released;
 
-        internal DocumentLock(Document doc, string name, DocumentLockMode mode)
-        {
-            this.doc = doc; this.name = name; Mode = mode;
-        }
-
-        internal DocumentLockMode Mode { get; }
+        internal DocumentLock(string name) { this.name = name; }
 
         public void Dispose()
         {
             if (released) return;
             released = true;
-            doc.Unlock(this, name);
+            Core.Application.DocumentManager.LockChanged("#" + name, true);
         }
     }
 
     /// <summary>An open drawing: its database, its editor and its command line.</summary>
     public sealed class Document
     {
-        readonly List<DocumentLock> locks = new List<DocumentLock>();
 
         internal Document(Database database, string name)
         {
@@ -163,7 +145,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Editor Editor { get; }
         /// <summary>The drawing's file name, or Drawing1.dwg and so on for one never saved.</summary>
         public string Name { get; }
-        public bool IsActive => Core.Application.DocumentManager.MdiActiveDocument == this;
+        internal bool IsActive => Core.Application.DocumentManager.MdiActiveDocument == this;
         internal global::AutoCAD.StandIn.CommandLine CommandLine { get; }
 
         public event CommandEventHandler CommandWillStart;
@@ -175,29 +157,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event EventHandler LispCancelled;
         public event EventHandler ImpliedSelectionChanged;
 
-        public DocumentLockMode LockMode() => locks.Count == 0 ? DocumentLockMode.NotLocked : locks[locks.Count - 1].Mode;
-
         public DocumentLock LockDocument() => LockDocument(DocumentLockMode.Write, "", "", true);
 
         /// <summary>Takes a lock for the named command; a vetoed lock throws, and nothing is locked.</summary>
         public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails)
         {
-            var previous = LockMode();
-            var gate = new DocumentLock(this, globalCommandName ?? "", lockMode);
-            locks.Add(gate);
-            if (Core.Application.DocumentManager.LockChanged(this, globalCommandName ?? "", previous, lockMode, false))
-            {
-                locks.Remove(gate);
+            if (Core.Application.DocumentManager.LockChanged(globalCommandName ?? "", false))
                 throw new Exception(ErrorStatus.LockViolation);
-            }
-            return gate;
-        }
-
-        internal void Unlock(DocumentLock gate, string name)
-        {
-            var previous = LockMode();
-            locks.Remove(gate);
-            Core.Application.DocumentManager.LockChanged(this, "#" + name, previous, LockMode(), true);
+            return new DocumentLock(globalCommandName ?? "");
         }
 
         /// <summary>Queues text as if typed at the command line; it runs once AutoCAD is idle.</summary>
@@ -238,7 +205,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void SetSystemVariable(string name, object value)
         {
             global::AutoCAD.StandIn.SystemVariables.Set(name, value);
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant()));
         }
 
         /// <summary>Shows a WPF window modally (the stand-in has no main window to own it).</summary>

@@ -145,7 +145,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 layer.IsOff = colour < 0;
                 layer.IsFrozen = (g.Int(70) & 1) != 0;
                 layer.IsLocked = (g.Int(70) & 4) != 0;
-                layer.IsPlottable = g.Int(290, 1) != 0;
                 layer.LineWeight = (LineWeight)g.Int(370, -3);
                 if (g.Str(6) is string lt && db.Record(db.LinetypeTableId, lt) is var ltId && !ltId.IsNull) layer.LinetypeObjectId = ltId;
             }
@@ -164,7 +163,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var table = (SymbolTable)db.TextStyleTableId.Object;
                 if (table.Find(name) == null)
-                    table.Adopt(new TextStyleTableRecord { Name = name, FileName = g.Str(3, ""), TextSize = g.Num(40) }, Handle(g));
+                    table.Adopt(new TextStyleTableRecord { Name = name, FileName = g.Str(3, "") }, Handle(g));
             }
         }
 
@@ -234,7 +233,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var a = Text(new AttributeDefinition(), g);
                     int flags = g.Int(70);
                     a.Tag = g.Str(2, ""); a.Prompt = g.Str(3, "");
-                    a.Invisible = (flags & 1) != 0; a.Constant = (flags & 2) != 0; a.Verifiable = (flags & 4) != 0; a.Preset = (flags & 8) != 0;
+                    a.Invisible = (flags & 1) != 0; a.Constant = (flags & 2) != 0;
                     return a;
                 }
                 case "MTEXT":
@@ -285,7 +284,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 a.Tag = g.Str(2, "");
                 a.Invisible = (g.Int(70) & 1) != 0;
-                a.IsConstant = (g.Int(70) & 2) != 0;
             }
             return t;
         }

@@ -18,12 +18,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public string Message { get; set; }
     }
 
-    public sealed class PromptPointOptions : PromptOptions
-    {
-        public PromptPointOptions(string message) : base(message) { }
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-    }
+    public sealed class PromptPointOptions : PromptOptions { public PromptPointOptions(string message) : base(message) { } }
 
     public sealed class PromptDistanceOptions : PromptOptions { public PromptDistanceOptions(string message) : base(message) { } }
     public sealed class PromptAngleOptions : PromptOptions { public PromptAngleOptions(string message) : base(message) { } }
@@ -55,16 +50,10 @@ namespace Autodesk.AutoCAD.EditorInput
     public sealed class PromptEntityOptionsEventArgs : PromptOptionsEventArgs<PromptEntityOptions> { internal PromptEntityOptionsEventArgs(PromptEntityOptions o) : base(o) { } }
     public sealed class PromptSelectionOptionsEventArgs : PromptOptionsEventArgs<PromptSelectionOptions> { internal PromptSelectionOptionsEventArgs(PromptSelectionOptions o) : base(o) { } }
 
-    public class PromptResult
+    public sealed class PromptPointResult
     {
-        internal PromptResult(PromptStatus status, string text) { Status = status; StringResult = text; }
+        internal PromptPointResult(PromptStatus status, Point3d value) { Status = status; Value = value; }
         public PromptStatus Status { get; }
-        public string StringResult { get; }
-    }
-
-    public sealed class PromptPointResult : PromptResult
-    {
-        internal PromptPointResult(PromptStatus status, string text, Point3d value) : base(status, text) { Value = value; }
         public Point3d Value { get; }
     }
 
@@ -74,8 +63,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         SelectionSet(ObjectId[] ids) { this.ids = ids; }
 
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids.ToArray());
-        public int Count => ids.Length;
+        internal static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids.ToArray());
         public ObjectId[] GetObjectIds() => ids.ToArray();
     }
 
@@ -99,8 +87,6 @@ namespace Autodesk.AutoCAD.EditorInput
             if (wasVisible) window.Hide();
         }
 
-        public void End() => Dispose();
-
         public void Dispose()
         {
             if (wasVisible) window.Show();
@@ -115,7 +101,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         internal Editor(Document document) { Document = document; }
 
-        public Document Document { get; }
+        internal Document Document { get; }
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public event EventHandler EnteringQuiescentState;
@@ -143,13 +129,11 @@ namespace Autodesk.AutoCAD.EditorInput
             Console.Out.Flush();
         }
 
-        public void WriteMessage(string message, params object[] parameter) => WriteMessage(string.Format(message, parameter));
-
         /// <summary>The pickfirst set: erased and foreign objects are left out.</summary>
         public void SetImpliedSelection(ObjectId[] selectedObjects)
         {
             implied = (selectedObjects ?? new ObjectId[0])
-                .Where(id => id.Database == Document.Database && !id.IsErased && id.Object is Entity).Distinct().ToArray();
+                .Where(id => id.db == Document.Database && !id.IsErased && id.Object is Entity).Distinct().ToArray();
             Document.OnImpliedSelectionChanged();
         }
 
@@ -158,18 +142,16 @@ namespace Autodesk.AutoCAD.EditorInput
                 ? new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(implied.Where(id => !id.IsErased).ToArray()))
                 : new PromptSelectionResult(PromptStatus.Error, null);
 
-        public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
-
-        public PromptPointResult GetPoint(PromptPointOptions options)
+        public PromptPointResult GetPoint(string message)
         {
-            PromptingForPoint?.Invoke(this, new PromptPointOptionsEventArgs(options));
-            return AskPoint(options.Message);
+            PromptingForPoint?.Invoke(this, new PromptPointOptionsEventArgs(new PromptPointOptions(message)));
+            return AskPoint(message);
         }
 
+        /// <summary>The opposite corner of a box from basePoint: answered as a point is.</summary>
         public PromptPointResult GetCorner(string message, Point3d basePoint)
         {
-            var options = new PromptPointOptions(message) { BasePoint = basePoint, UseBasePoint = true };
-            PromptingForCorner?.Invoke(this, new PromptPointOptionsEventArgs(options));
+            PromptingForCorner?.Invoke(this, new PromptPointOptionsEventArgs(new PromptPointOptions(message)));
             return AskPoint(message);
         }
 
@@ -183,12 +165,12 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 WriteMessage(message ?? "");
                 string answer = Document.CommandLine.Answer();
-                if (answer == null) { WriteMessage("*Cancel*\n"); return new PromptPointResult(PromptStatus.Cancel, null, Point3d.Origin); }
-                if (answer.Length == 0) return new PromptPointResult(PromptStatus.None, "", Point3d.Origin);
+                if (answer == null) { WriteMessage("*Cancel*\n"); return new PromptPointResult(PromptStatus.Cancel, Point3d.Origin); }
+                if (answer.Length == 0) return new PromptPointResult(PromptStatus.None, Point3d.Origin);
                 var parts = answer.Split(',');
                 var values = parts.Select(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : (double?)null).ToList();
                 if ((parts.Length == 2 || parts.Length == 3) && values.All(v => v != null))
-                    return new PromptPointResult(PromptStatus.OK, answer, new Point3d(values[0].Value, values[1].Value, parts.Length == 3 ? values[2].Value : 0));
+                    return new PromptPointResult(PromptStatus.OK, new Point3d(values[0].Value, values[1].Value, parts.Length == 3 ? values[2].Value : 0));
                 WriteMessage("\nPoint or option keyword required.\n");
             }
         }

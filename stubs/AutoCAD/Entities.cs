@@ -30,29 +30,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         BaseAlign = 13, BaseFit = 17, BaseMid = 21,
     }
 
-    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
-    public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
+    enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
+    enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
 
     public abstract class Entity : DBObject
     {
         internal ObjectId layerId, linetypeId;
 
         public ObjectId LayerId { get => layerId; set => layerId = value; }
-
-        /// <summary>The layer's name; set by name, looked up in the entity's drawing (or the working one).</summary>
-        public string Layer
-        {
-            get => (layerId.Object as LayerTableRecord)?.Name ?? "";
-            set => layerId = Named((db ?? HostApplicationServices.WorkingDatabase)?.LayerTableId ?? ObjectId.Null, value);
-        }
-
+        public string Layer => (layerId.Object as LayerTableRecord)?.Name ?? "";
         public ObjectId LinetypeId { get => linetypeId; set => linetypeId = value; }
-
-        public string Linetype
-        {
-            get => (linetypeId.Object as LinetypeTableRecord)?.Name ?? "ByLayer";
-            set => linetypeId = Named((db ?? HostApplicationServices.WorkingDatabase)?.LinetypeTableId ?? ObjectId.Null, value);
-        }
+        public string Linetype => (linetypeId.Object as LinetypeTableRecord)?.Name ?? "ByLayer";
 
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
 
@@ -64,11 +52,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public Transparency Transparency { get; set; } = new Transparency(255);
-        public bool Visible { get; set; } = true;
-        public ObjectId BlockId => owner;
-        public string BlockName => (owner.Object as BlockTableRecord)?.Name ?? "";
-
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
 
         /// <summary>The drawing's current layer, and colour, linetype and lineweight ByLayer.</summary>
         public void SetDatabaseDefaults(Database db)
@@ -95,9 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (layerId.IsNull) layerId = db.Clayer;
             if (linetypeId.IsNull) linetypeId = db.ByLayerLinetype;
         }
-
-        static ObjectId Named(ObjectId table, string name) =>
-            (table.Object as SymbolTable)?.Find(name)?.ObjectId ?? throw new Exception(ErrorStatus.KeyNotFound);
 
         internal static Extents3d Box(IEnumerable<Point3d> points)
         {
@@ -128,49 +108,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class Curve : Entity
-    {
-        /// <summary>The area the curve closes (an open curve is closed by its chord).</summary>
-        public virtual double Area => 0;
-    }
-
     [DxfName("LINE")]
-    public class Line : Curve
+    public class Line : Entity
     {
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
 
         public Point3d StartPoint { get; set; }
         public Point3d EndPoint { get; set; }
-        public Vector3d Delta => EndPoint - StartPoint;
-        public double Length => Delta.Length;
-        /// <summary>The direction in the XY plane, 0 to 2π.</summary>
-        public double Angle { get { var a = Math.Atan2(Delta.Y, Delta.X); return a < 0 ? a + 2 * Math.PI : a; } }
+        public double Length => (EndPoint - StartPoint).Length;
 
         internal override Extents3d? Bounds() => Box(new[] { StartPoint, EndPoint });
     }
 
     [DxfName("CIRCLE")]
-    public class Circle : Curve
+    public class Circle : Entity
     {
-        public Circle() { }
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
-
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
-        public override double Area => Math.PI * Radius * Radius;
 
         internal override Extents3d? Bounds() =>
             new Extents3d(new Point3d(Center.X - Radius, Center.Y - Radius, Center.Z), new Point3d(Center.X + Radius, Center.Y + Radius, Center.Z));
     }
 
     [DxfName("ARC")]
-    public class Arc : Curve
+    public class Arc : Entity
     {
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle)
         {
             Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle;
@@ -181,12 +143,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Radians, counter-clockwise from the X axis; the arc runs counter-clockwise from start to end.</summary>
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double TotalAngle => Sweep(StartAngle, EndAngle);
-        public double Length => Radius * TotalAngle;
-        public Point3d StartPoint => new Point3d(Center.X + Radius * Math.Cos(StartAngle), Center.Y + Radius * Math.Sin(StartAngle), Center.Z);
-        public Point3d EndPoint => new Point3d(Center.X + Radius * Math.Cos(EndAngle), Center.Y + Radius * Math.Sin(EndAngle), Center.Z);
-        public override double Area => Radius * Radius / 2 * (TotalAngle - Math.Sin(TotalAngle));
 
         internal override Extents3d? Bounds()
         {
@@ -198,7 +154,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     /// <summary>A lightweight polyline: 2D vertices at one elevation, each segment straight or an arc (its bulge).</summary>
     [DxfName("LWPOLYLINE")]
-    public class Polyline : Curve
+    public class Polyline : Entity
     {
         internal struct Vertex
         {
@@ -208,13 +164,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal List<Vertex> vertices = new List<Vertex>();
 
-        public Polyline() { }
-        public Polyline(int vertices) { this.vertices.Capacity = vertices; }
-
         public int NumberOfVertices => vertices.Count;
         public bool Closed { get; set; }
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
@@ -222,14 +174,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             vertices.Insert(index, new Vertex { Point = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
         }
 
-        public void RemoveVertexAt(int index) => vertices.RemoveAt(Check(index));
-        public Point2d GetPoint2dAt(int index) => vertices[Check(index)].Point;
-        public Point3d GetPoint3dAt(int index) { var p = GetPoint2dAt(index); return new Point3d(p.X, p.Y, Elevation); }
-        public double GetBulgeAt(int index) => vertices[Check(index)].Bulge;
-        public Point3d StartPoint => GetPoint3dAt(0);
-        public Point3d EndPoint => GetPoint3dAt(vertices.Count - 1);
-
-        int Check(int index) => index >= 0 && index < vertices.Count ? index : throw new Exception(ErrorStatus.InvalidInput);
+        public Point2d GetPoint2dAt(int index) =>
+            index >= 0 && index < vertices.Count ? vertices[index].Point : throw new Exception(ErrorStatus.InvalidInput);
 
         /// <summary>The segments: from each vertex to the next, and back to the first when closed.</summary>
         IEnumerable<(Point2d From, Point2d To, double Bulge)> Segments()
@@ -260,7 +206,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         });
 
         /// <summary>The shoelace area of the vertices, plus or minus the circular segment of each bulge.</summary>
-        public override double Area
+        public double Area
         {
             get
             {
@@ -308,12 +254,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextString { get; set; } = "";
         public double Height { get; set; }
         public double Rotation { get; set; }
-        public double WidthFactor { get; set; } = 1;
         public ObjectId TextStyleId { get; set; }
-        public string TextStyleName => (TextStyleId.Object as TextStyleTableRecord)?.Name ?? "";
-        public TextHorizontalMode HorizontalMode { get; set; }
-        public TextVerticalMode VerticalMode { get; set; }
-        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
+        internal double WidthFactor { get; set; } = 1;
+        internal TextHorizontalMode HorizontalMode { get; set; }
+        internal TextVerticalMode VerticalMode { get; set; }
+        internal bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
 
         public AttachmentPoint Justify
         {
@@ -396,8 +341,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Verifiable { get; set; }
-        public bool Preset { get; set; }
     }
 
     [DxfName("ATTRIB")]
@@ -405,13 +348,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
-        public bool IsConstant { get; set; }
 
         /// <summary>Takes the definition's tag, text and look, placed by the reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attributeDefinition, Matrix3d blockTransform)
         {
             var d = attributeDefinition;
-            Tag = d.Tag; TextString = d.TextString; Invisible = d.Invisible; IsConstant = d.Constant;
+            Tag = d.Tag; TextString = d.TextString; Invisible = d.Invisible;
             Height = d.Height * blockTransform.Scale; WidthFactor = d.WidthFactor; TextStyleId = d.TextStyleId;
             HorizontalMode = d.HorizontalMode; VerticalMode = d.VerticalMode;
             var x = Vector3d.XAxis.TransformBy(blockTransform);
@@ -473,12 +415,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
     public enum HatchStyle { Normal = 0, Outer = 1, Ignore = 2 }
 
+    /// <summary>What a loop is; the reader keeps a file's other flags as they come.</summary>
     [Flags]
-    public enum HatchLoopTypes
-    {
-        Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16, NotClosed = 32,
-        SelfIntersecting = 64, TextIsland = 128, Duplicate = 256,
-    }
+    public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Outermost = 16 }
 
     /// <summary>A filled or patterned area inside boundary loops; the pattern itself is not worked out.</summary>
     [DxfName("HATCH")]
@@ -500,7 +439,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point2d Origin { get; set; }
         public bool Associative { get; set; }
         public HatchStyle HatchStyle { get; set; }
-        public bool IsSolidFill => PatternName.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
         public int NumberOfLoops => loops.Count;
 
         public void SetHatchPattern(HatchPatternType patType, string patName)
@@ -587,11 +525,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Point3d Position { get; set; }
-        public ObjectId BlockTableRecord { get => blockId; set => blockId = value; }
         public string Name => (blockId.Object as BlockTableRecord)?.Name ?? "";
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public AttributeCollection AttributeCollection => new AttributeCollection(this);
 
         /// <summary>Block coordinates to the drawing's: less the base point, scaled, turned, moved to Position.</summary>
@@ -601,7 +537,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var origin = (blockId.Object as BlockTableRecord)?.Origin ?? Point3d.Origin;
                 return Matrix3d.Displacement(Position - Point3d.Origin)
-                    * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin)
+                    * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)
                     * Matrix3d.Scaling(ScaleFactors)
                     * Matrix3d.Displacement(Point3d.Origin - origin);
             }
@@ -639,9 +575,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal AttributeCollection(BlockReference owner) { this.owner = owner; }
 
-        List<ObjectId> Live => owner.attributes.Where(id => !id.IsErased).ToList();
-        public int Count => Live.Count;
-        public ObjectId this[int index] => Live[index];
 
         public ObjectId AppendAttribute(AttributeReference attributeToAppend)
         {
@@ -649,6 +582,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return owner.Adopt(attributeToAppend);
         }
 
-        public IEnumerator GetEnumerator() => Live.GetEnumerator();
+        public IEnumerator GetEnumerator() => owner.attributes.Where(id => !id.IsErased).ToList().GetEnumerator();
     }
 }

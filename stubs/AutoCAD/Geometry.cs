@@ -11,7 +11,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
         public override string ToString() => "(" + Num(X) + "," + Num(Y) + ")";
         internal static string Num(double v) => v.ToString("0.##########", CultureInfo.InvariantCulture);
@@ -26,18 +25,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
 
         public Point3d TransformBy(Matrix3d m) => m.Apply(X, Y, Z, 1);
-        public double DistanceTo(Point3d p) => (p - this).Length;
-        public Vector3d GetVectorTo(Point3d p) => p - this;
-        public Point2d Convert2d() => new Point2d(X, Y);
-        public bool IsEqualTo(Point3d p) => DistanceTo(p) <= 1e-10;
-
-        public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Point3d a, Point3d b) => !(a == b);
-        public override bool Equals(object o) => o is Point3d p && p == this;
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 31) ^ (Z.GetHashCode() * 17);
         public override string ToString() => "(" + Point2d.Num(X) + "," + Point2d.Num(Y) + "," + Point2d.Num(Z) + ")";
     }
 
@@ -48,19 +36,15 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
-        public Vector3d GetNormal() => Length == 0 ? this : this / Length;
-        public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
+        internal Vector3d GetNormal() => Length == 0 ? this : new Vector3d(X / Length, Y / Length, Z / Length);
+        internal Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         /// <summary>Parallel either way: the cross product of the two directions is (nearly) nothing.</summary>
         public bool IsParallelTo(Vector3d v) => GetNormal().CrossProduct(v.GetNormal()).Length <= 1e-10;
         public Vector3d TransformBy(Matrix3d m) { var p = m.Apply(X, Y, Z, 0); return new Vector3d(p.X, p.Y, p.Z); }
 
-        public static Vector3d operator *(Vector3d v, double f) => new Vector3d(v.X * f, v.Y * f, v.Z * f);
-        public static Vector3d operator /(Vector3d v, double f) => new Vector3d(v.X / f, v.Y / f, v.Z / f);
-        public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
         public override string ToString() => "(" + Point2d.Num(X) + "," + Point2d.Num(Y) + "," + Point2d.Num(Z) + ")";
     }
 
@@ -86,10 +70,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-
-        public static Matrix3d Scaling(double factor, Point3d center) =>
-            new Matrix3d(new double[] { factor, 0, 0, center.X * (1 - factor), 0, factor, 0, center.Y * (1 - factor),
-                0, 0, factor, center.Z * (1 - factor), 0, 0, 0, 1 });
 
         /// <summary>Turns by angle (radians, counter-clockwise looking down the axis) about the axis through center.</summary>
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
@@ -132,21 +112,7 @@ namespace Autodesk.AutoCAD.Geometry
         internal double Scale => new Vector3d(this[0, 0], this[1, 0], this[2, 0]).Length;
     }
 
-    public sealed class Point2dCollection : List<Point2d>
-    {
-        public Point2dCollection() { }
-        public Point2dCollection(Point2d[] points) : base(points) { }
-    }
+    public sealed class Point2dCollection : List<Point2d> { }
 
-    public sealed class Point3dCollection : List<Point3d>
-    {
-        public Point3dCollection() { }
-        public Point3dCollection(Point3d[] points) : base(points) { }
-    }
-
-    public sealed class DoubleCollection : List<double>
-    {
-        public DoubleCollection() { }
-        public DoubleCollection(double[] values) : base(values) { }
-    }
+    public sealed class DoubleCollection : List<double> { }
 }

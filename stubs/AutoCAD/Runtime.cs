@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
         Session = 0x200000,
     }
 
@@ -71,9 +69,8 @@ namespace Autodesk.AutoCAD.Runtime
     {
         static readonly Dictionary<Type, RXClass> Classes = new Dictionary<Type, RXClass>();
 
-        RXClass(string name, string dxfName) { Name = name; DxfName = dxfName; }
+        RXClass(string dxfName) { DxfName = dxfName; }
 
-        public string Name { get; }
         public string DxfName { get; }
 
         public static RXClass GetClass(Type type)
@@ -83,13 +80,11 @@ namespace Autodesk.AutoCAD.Runtime
                 if (Classes.TryGetValue(type, out var c)) return c;
                 // The DXF name sits on the type, where the drawing's classes declare it.
                 var dxf = (DxfNameAttribute)Attribute.GetCustomAttribute(type, typeof(DxfNameAttribute));
-                c = new RXClass("AcDb" + type.Name, dxf?.Name ?? type.Name.ToUpperInvariant());
+                c = new RXClass(dxf?.Name ?? type.Name.ToUpperInvariant());
                 Classes[type] = c;
                 return c;
             }
         }
-
-        public override string ToString() => Name;
     }
 
     /// <summary>The base of AutoCAD's objects.</summary>

@@ -91,7 +91,7 @@ namespace AutoCAD.StandIn
         {
             if (ComponentManager.Ribbon != null) return;
             ComponentManager.Ribbon = new RibbonControl();
-            ComponentManager.OnItemInitialized(new RibbonItem { Id = "ACAD.RIBBON" });
+            ComponentManager.OnItemInitialized();
         }
 
         internal static bool Command(string name, out (CommandFlags Flags, Action Run) command) => commands.TryGetValue(name, out command);

@@ -9,11 +9,7 @@ using System.Linq;
 namespace Autodesk.AutoCAD.Windows
 {
     [Flags]
-    public enum PaletteSetStyles
-    {
-        NameEditable = 1, ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, Snappable = 16,
-        ShowTabForSingle = 64, UsePaletteNameAsTitleForSingle = 128,
-    }
+    public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8 }
 
     public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
 
@@ -23,15 +19,12 @@ namespace Autodesk.AutoCAD.Windows
         readonly List<KeyValuePair<string, object>> palettes = new List<KeyValuePair<string, object>>();
         DockSides dock;
 
-        public PaletteSet(string name, Guid toolId) { Name = name; Id = toolId; }
+        public PaletteSet(string name, Guid toolId) { }
 
-        public string Name { get; set; }
-        public Guid Id { get; }
         public PaletteSetStyles Style { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
         public bool Visible { get; set; }
         public bool KeepFocus { get; set; }
-        public int Count => palettes.Count;
 
         public DockSides Dock
         {
@@ -52,15 +45,10 @@ namespace Autodesk.Windows
 {
     public enum RibbonItemSize { Standard = 0, Large = 1 }
 
-    public class RibbonItemEventArgs : EventArgs
-    {
-        public RibbonItemEventArgs(RibbonItem item) { Item = item; }
-        public RibbonItem Item { get; }
-    }
+    public class RibbonItemEventArgs : EventArgs { }
 
     public class RibbonItem
     {
-        public string Id { get; set; }
         public string Text { get; set; }
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }
@@ -110,6 +98,6 @@ namespace Autodesk.Windows
         public static RibbonControl Ribbon { get; internal set; }
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
 
-        internal static void OnItemInitialized(RibbonItem item) => ItemInitialized?.Invoke(null, new RibbonItemEventArgs(item));
+        internal static void OnItemInitialized() => ItemInitialized?.Invoke(null, new RibbonItemEventArgs());
     }
 }
