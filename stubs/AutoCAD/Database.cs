@@ -281,7 +281,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (ObjectId source in identifiers)
             {
                 if (source.db != this) throw new Exception(ErrorStatus.WrongDatabase);
-                cloner.Clone(source.Object, owner, true);
+                cloner.Clone(source.Object, owner);
             }
         }
 
@@ -320,16 +320,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>What one source object became in the destination drawing.</summary>
     public struct IdPair
     {
-        internal IdPair(ObjectId key, ObjectId value, bool isCloned, bool isPrimary)
-        {
-            Key = key; Value = value; IsCloned = isCloned; IsPrimary = isPrimary;
-        }
+        internal IdPair(ObjectId key, ObjectId value) { Key = key; Value = value; }
         public ObjectId Key { get; }
+        /// <summary>The copy, or the record of the same name that was there already and kept.</summary>
         public ObjectId Value { get; }
-        /// <summary>False where a record of the same name was there already and kept.</summary>
-        public bool IsCloned { get; }
-        /// <summary>True for the objects asked for, false for what came along with them.</summary>
-        public bool IsPrimary { get; }
     }
 
     /// <summary>Source objects and their copies, as a clone made them.</summary>
@@ -360,7 +354,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.dest = dest; this.map = map; this.cloning = cloning;
         }
 
-        public ObjectId Clone(DBObject source, DBObject owner, bool primary)
+        public ObjectId Clone(DBObject source, DBObject owner)
         {
             if (source == null) return ObjectId.Null;
             if (map.Contains(source.ObjectId)) return map[source.ObjectId].Value;
@@ -374,7 +368,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     || record is BlockTableRecord b && b.IsLayout);
                 if (keep)
                 {
-                    map.Add(new IdPair(source.ObjectId, existing.ObjectId, false, primary));
+                    map.Add(new IdPair(source.ObjectId, existing.ObjectId));
                     return existing.ObjectId;
                 }
                 var copy = Fresh(source);
@@ -388,12 +382,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     dest.Put(existing.handle, copy);
                 }
                 else table.Adopt(copy);
-                return Finish(source, copy, primary);
+                return Finish(source, copy);
             }
 
             var entity = Fresh(source);
             owner.Adopt(entity);
-            return Finish(source, entity, primary);
+            return Finish(source, entity);
         }
 
         /// <summary>A field-by-field copy, not yet in any drawing, its owned lists emptied to be filled again.</summary>
@@ -406,16 +400,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copy;
         }
 
-        ObjectId Finish(DBObject source, DBObject copy, bool primary)
+        ObjectId Finish(DBObject source, DBObject copy)
         {
-            map.Add(new IdPair(source.ObjectId, copy.ObjectId, true, primary));
+            map.Add(new IdPair(source.ObjectId, copy.ObjectId));
             foreach (var f in DBObject.FieldsOf(copy.GetType()))
             {
                 if (f.Name == nameof(DBObject.owner)) continue;
                 if (f.FieldType == typeof(ObjectId))
                     f.SetValue(copy, Reference((ObjectId)f.GetValue(copy)));
                 else if (DBObject.IsOwned(f))
-                    foreach (ObjectId child in (IList)f.GetValue(source)) { if (!child.IsErased) Clone(child.Object, copy, false); }
+                    foreach (ObjectId child in (IList)f.GetValue(source)) { if (!child.IsErased) Clone(child.Object, copy); }
                 else if (f.GetValue(copy) is List<ObjectId> ids)
                     for (int i = 0; i < ids.Count; i++) ids[i] = Reference(ids[i]);
             }
@@ -427,7 +421,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (id.IsNull || id.db == dest) return id;
             if (map.Contains(id)) return map[id].Value;
-            return id.Object is SymbolTableRecord r ? Clone(r, null, false) : ObjectId.Null;
+            return id.Object is SymbolTableRecord r ? Clone(r, null) : ObjectId.Null;
         }
 
         ObjectId TableOf(SymbolTableRecord r) =>

@@ -13,7 +13,7 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DocumentLockMode { NotLocked = 0, Write = 8 }
+    public enum DocumentLockMode { Write = 8 }
 
     public sealed class CommandEventArgs : EventArgs
     {
