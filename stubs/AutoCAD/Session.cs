@@ -328,7 +328,8 @@ namespace AutoCAD.StandIn
 
         /// <summary>
         /// (C:NAME): the commands its body hands to (command "NAME" …) run in turn, each as
-        /// typed; an unknown or vetoed one ends the call as cancelled.
+        /// typed; a text after an empty one (Enter, which ends the command before) starts the next
+        /// command. An unknown or vetoed one ends the call as cancelled.
         /// </summary>
         bool Call(string name)
         {
@@ -337,9 +338,15 @@ namespace AutoCAD.StandIn
                 doc.Editor.WriteMessage("; error: no function definition: C:" + name.ToUpperInvariant() + "\n");
                 return false;
             }
-            foreach (Match m in Regex.Matches(body, @"\(\s*(?:command|command-s|vl-cmdf)\s+""([^""]+)""", RegexOptions.IgnoreCase))
+            var starts = new List<string>();
+            foreach (Match m in Regex.Matches(body, @"\(\s*(?:command|command-s|vl-cmdf)\s+""", RegexOptions.IgnoreCase))
             {
-                string command = Bare(m.Groups[1].Value).ToUpperInvariant();
+                var texts = Regex.Matches(Balanced(body, m.Index) ?? "", @"""((?:[^""\\]|\\.)*)""").Cast<Match>().Select(t => t.Groups[1].Value).ToList();
+                starts.AddRange(texts.Where((t, i) => t.Length > 0 && (i == 0 || texts[i - 1].Length == 0)));
+            }
+            foreach (string text in starts)
+            {
+                string command = Bare(text).ToUpperInvariant();
                 bool ran;
                 if (Session.Command(command, out var c)) ran = Command(command, (c.Flags & CommandFlags.Session) != 0, c.Run);
                 else if (Session.AutoCadCommand(command) is string builtIn) ran = Command(builtIn, false, null);
