@@ -193,6 +193,8 @@ namespace AutoCAD.Host
             exiting = true;
             foreach (var app in applications) Step(app.GetType().Name + ".Terminate", app.Terminate);
             foreach (Document doc in AcApp.DocumentManager) Session.Close(doc);
+            // A thread still waiting to accept a connection can keep Mono from exiting.
+            bridge?.Dispose();
             System.Windows.Forms.Application.ExitThread();
         }
 
