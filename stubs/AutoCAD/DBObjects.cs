@@ -213,12 +213,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     [DxfName("LTYPE")]
-    public sealed class LinetypeTableRecord : SymbolTableRecord
-    {
-        internal List<double> dashes = new List<double>();
-
-        public string AsciiDescription { get; set; } = "";
-    }
+    public sealed class LinetypeTableRecord : SymbolTableRecord { }
 
     [DxfName("VIEW")]
     public sealed class ViewTableRecord : SymbolTableRecord

@@ -11,7 +11,7 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     public enum UnitsValue
     {
@@ -237,7 +237,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             Ensure(Table<LinetypeTable>(ref linetypeTable), new LinetypeTableRecord { Name = "ByBlock" });
             Ensure(linetypeTable, new LinetypeTableRecord { Name = "ByLayer" });
-            Ensure(linetypeTable, new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
+            Ensure(linetypeTable, new LinetypeTableRecord { Name = "Continuous" });
             Ensure(Table<LayerTable>(ref layerTable), new LayerTableRecord { Name = "0", LinetypeObjectId = ContinuousLinetype });
             Ensure(Table<TextStyleTable>(ref textStyleTable), new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
             Ensure(Table<BlockTable>(ref blockTable), new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
@@ -297,16 +297,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (!lines[i].StartsWith("*")) continue;
                 var head = lines[i].Substring(1).Split(new[] { ',' }, 2);
                 if (!head[0].Trim().Equals(ltypeName, StringComparison.OrdinalIgnoreCase) || i + 1 >= lines.Length) continue;
-                var dashes = lines[i + 1].Split(',').Skip(1)
-                    .Select(s => double.Parse(s.Trim(), System.Globalization.CultureInfo.InvariantCulture)).ToList();
                 var table = (LinetypeTable)linetypeTable.Object;
                 TransactionManager.Touch(table);
-                table.Add(new LinetypeTableRecord
-                {
-                    Name = head[0].Trim(),
-                    AsciiDescription = head.Length > 1 ? head[1].Trim() : "",
-                    dashes = dashes,
-                });
+                table.Add(new LinetypeTableRecord { Name = head[0].Trim() });
                 return;
             }
             throw new Exception(ErrorStatus.UndefinedLineType);

@@ -152,12 +152,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var table = (SymbolTable)db.LinetypeTableId.Object;
                 if (table.Find(name) == null)
-                    table.Adopt(new LinetypeTableRecord
-                    {
-                        Name = name,
-                        AsciiDescription = g.Str(3, ""),
-                        dashes = g.Pairs.Where(p => p.Code == 49).Select(p => Number(p.Value)).ToList(),
-                    }, Handle(g));
+                    table.Adopt(new LinetypeTableRecord { Name = name }, Handle(g));
             }
             else if (g.Type == "STYLE")
             {

@@ -15,12 +15,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum LineWeight
     {
-        ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1,
-        LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9, LineWeight013 = 13, LineWeight015 = 15,
-        LineWeight018 = 18, LineWeight020 = 20, LineWeight025 = 25, LineWeight030 = 30, LineWeight035 = 35,
-        LineWeight040 = 40, LineWeight050 = 50, LineWeight053 = 53, LineWeight060 = 60, LineWeight070 = 70,
-        LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100, LineWeight106 = 106, LineWeight120 = 120,
-        LineWeight140 = 140, LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211,
+        ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1, LineWeight018 = 18, LineWeight050 = 50,
     }
 
     public enum AttachmentPoint
@@ -159,7 +154,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal struct Vertex
         {
             public Point2d Point;
-            public double Bulge, StartWidth, EndWidth;
+            public double Bulge;
         }
 
         internal List<Vertex> vertices = new List<Vertex>();
@@ -171,7 +166,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
             if (index < 0 || index > vertices.Count) throw new Exception(ErrorStatus.InvalidInput);
-            vertices.Insert(index, new Vertex { Point = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
+            vertices.Insert(index, new Vertex { Point = pt, Bulge = bulge });
         }
 
         public Point2d GetPoint2dAt(int index) =>
@@ -412,8 +407,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
-    public enum HatchStyle { Normal = 0, Outer = 1, Ignore = 2 }
+    public enum HatchPatternType { PreDefined = 1 }
+    public enum HatchStyle { Normal = 0 }
 
     /// <summary>What a loop is; the reader keeps a file's other flags as they come.</summary>
     [Flags]

@@ -37,7 +37,6 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>The reasons AutoCAD gives for refusing a call.</summary>
     public enum ErrorStatus
     {
-        OK,
         NotApplicable,
         InvalidInput,
         KeyNotFound,

@@ -11,7 +11,7 @@ namespace Autodesk.AutoCAD.Windows
     [Flags]
     public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8 }
 
-    public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
+    public enum DockSides { Right = 0x2000 }
 
     /// <summary>A dockable window of palettes, each a WPF control with a name.</summary>
     public class PaletteSet
@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.Windows
 
 namespace Autodesk.Windows
 {
-    public enum RibbonItemSize { Standard = 0, Large = 1 }
+    public enum RibbonItemSize { Large = 1 }
 
     public class RibbonItemEventArgs : EventArgs { }
 
