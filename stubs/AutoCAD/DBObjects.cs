@@ -45,7 +45,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual void Appended() { }
 
         /// <summary>Takes child into this object's own list (entities of a block, attributes of a reference …).</summary>
-        internal virtual ObjectId Adopt(DBObject child, long handle = 0) => throw new Exception(ErrorStatus.NotApplicable);
+        internal ObjectId Adopt(DBObject child, long handle = 0)
+        {
+            var children = Children;
+            db.TransactionManager.Touch(this);
+            var id = db.Add(child, ObjectId, handle);
+            children.Add(id);
+            return id;
+        }
+
+        /// <summary>The list Adopt adds to; an object without one takes no children.</summary>
+        internal virtual List<ObjectId> Children => throw new Exception(ErrorStatus.NotApplicable);
 
         internal IEnumerable<DBObject> Owned() =>
             FieldsOf(GetType()).Where(IsOwned).SelectMany(f => ((IList)f.GetValue(this)).Cast<ObjectId>())
@@ -92,13 +102,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Adopt(value);
         }
 
-        internal override ObjectId Adopt(DBObject child, long handle = 0)
-        {
-            db.TransactionManager.Touch(this);
-            var id = db.Add(child, ObjectId, handle);
-            records.Add(id);
-            return id;
-        }
+        internal override List<ObjectId> Children => records;
 
         internal SymbolTableRecord Find(string name) =>
             records.Select(id => id.Object as SymbolTableRecord)
@@ -161,13 +165,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Adopt(entity);
         }
 
-        internal override ObjectId Adopt(DBObject child, long handle = 0)
-        {
-            db.TransactionManager.Touch(this);
-            var id = db.Add(child, ObjectId, handle);
-            entities.Add(id);
-            return id;
-        }
+        internal override List<ObjectId> Children => entities;
 
         /// <summary>The entities not erased, in the order they were added.</summary>
         public BlockTableRecordEnumerator GetEnumerator() => new BlockTableRecordEnumerator(entities.Where(id => !id.IsErased).ToList());

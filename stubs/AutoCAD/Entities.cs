@@ -538,13 +538,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        internal override ObjectId Adopt(DBObject child, long handle = 0)
-        {
-            db.TransactionManager.Touch(this);
-            var id = db.Add(child, ObjectId, handle);
-            attributes.Add(id);
-            return id;
-        }
+        internal override List<ObjectId> Children => attributes;
 
         internal override Extents3d? Bounds()
         {
