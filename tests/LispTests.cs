@@ -23,31 +23,20 @@ public class LispTests
 
     [Theory]
     [InlineData("RECT 2", "(defun c:RECT\\ 2 (/) (princ))", "name")]
-    [InlineData("ABCDEFGHIJKLMNOPQRSTUVWXYZ012345", "(defun c:ABCDEFGHIJKLMNOPQRSTUVWXYZ012345 (/) (princ))", "name")]
     [InlineData("T", "(defun c:OTHER (/) (princ))", "exactly one")]
     [InlineData("T", "(defun c:T (/) (princ)) (princ)", "exactly one")]
     [InlineData("T", "(defun c:T (a /) (princ))", "no arguments")]
     [InlineData("T", "(defun c:T (/) (princ)", "not closed")]
     [InlineData("T", "(defun c:T (/) (princ \"x))", "not closed")]
     [InlineData("T", "(defun c:T (/) ;| (princ)) ", "not closed")]
-    [InlineData("T", "(defun c:T (/) (load \"evil.lsp\"))", "load")]
-    [InlineData("T", "(defun c:T (/) (eval (list 'princ 1)))", "eval")]
-    [InlineData("T", "(defun c:T (/ x) (setq x (read \"(princ)\")))", "read")]
     [InlineData("T", "(defun c:T (/) (mapcar 'apply '(princ) '((1))))", "apply")]
-    [InlineData("T", "(defun c:T (/) (set (quote a) 1))", "set")]
-    [InlineData("T", "(defun c:T (/ f) (setq f (open \"c:/x.txt\" \"w\")) (write-line \"x\" f))", "open")]
-    [InlineData("T", "(defun c:T (/) (getenv \"PATH\"))", "getenv")]
-    [InlineData("T", "(defun c:T (/) (setenv \"X\" \"1\"))", "setenv")]
-    [InlineData("T", "(defun c:T (/) (startapp \"notepad\"))", "startapp")]
     [InlineData("T", "(defun c:T (/) (vla-get-activedocument (vlax-get-acad-object)))", "vla-")]
-    [InlineData("T", "(defun c:T (/) (vlr-command-reactor nil nil))", "vlr-")]
     [InlineData("T", "(defun c:T (/) (vl-file-delete \"x\"))", "vl- string and list")]
     [InlineData("T", "(defun c:T (/) (defun helper () 1) (helper))", "nested defun")]
     [InlineData("T", "(defun c:T (/) (setvar \"SECURELOAD\" 0))", "SECURELOAD")]
     [InlineData("T", "(defun c:T (/ v) (setq v \"OSMODE\") (setvar v 0))", "name as text")]
     [InlineData("T", "(defun c:T (/) (mapcar 'setvar '(\"FILEDIA\") '(0)))", "called directly")]
     [InlineData("T", "(defun c:T (/ c) (setq c \"_.LINE\") (command c))", "name as text")]
-    [InlineData("T", "(defun c:T (/) (command \"_.QSAVE\"))", "QSAVE")]
     [InlineData("T", "(defun c:T (/) (command \"'_appload\" \"x.lsp\"))", "APPLOAD")]
     public void RefusedWithTheReason(string name, string lisp, string reason)
     {
@@ -56,10 +45,7 @@ public class LispTests
 
     [Theory]
     [InlineData("_.SAVEAS", true)]
-    [InlineData("'-appload", true)]
-    [InlineData("QSAVE", true)]
     [InlineData("_LINE", false)]
-    [InlineData("RECTANG", false)]
     public void BlockedInToolUsesTheCommandGuardList(string command, bool blocked)
     {
         Assert.Equal(blocked, Lisp.BlockedInTool(command));

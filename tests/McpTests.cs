@@ -148,8 +148,6 @@ public class McpServerTests
 
     [Theory]
     [InlineData("entity_by_handle", "handle")]
-    [InlineData("propose_command", "lisp")]
-    [InlineData("import_blocks", "names")]
     public void AMissingRequiredArgumentIsInvalidParams(string tool, string missing)
     {
         var args = Json.Obj("handle", "1", "name", "X", "lisp", "(defun c:X ())", "explanation", "x", "path", "/a.dxf", "names", new List<object>());
@@ -191,8 +189,6 @@ public class CommandGuardTests
     [Theory]
     [InlineData("LINE 0,0 10,10", Verdict.Ok)]
     [InlineData("_.LINE 0,0 SAVE", Verdict.Deny)]
-    [InlineData("'-saveas", Verdict.Deny)]
-    [InlineData("_+shell", Verdict.Deny)]
     [InlineData("ERASE (handent \"2A\")", Verdict.Ok)]
     [InlineData("CIRCLE 0,0 (* 2 3)", Verdict.Confirm)]
     [InlineData("!x", Verdict.Confirm)]

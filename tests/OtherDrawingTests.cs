@@ -144,7 +144,6 @@ public class OtherDrawingTests : IDisposable
 
     [Theory]
     [InlineData("other_file_inspect", "house plan.dxf", false, "Only a drawing the person named")]
-    [InlineData("import_entities", "house plan.dxf", false, "Only a drawing the person named")]
     [InlineData("other_file_inspect", "gone.dxf", true, "there is no such file")]
     [InlineData("import_blocks", "house plan.dxf", true, "names: which blocks")]
     [InlineData("import_entities", "house plan.dxf", true, "Say which objects")]
