@@ -23,6 +23,7 @@ public class LispTests
 
     [Theory]
     [InlineData("RECT 2", "(defun c:RECT\\ 2 (/) (princ))", "name")]
+    [InlineData("ABCDEFGHIJKLMNOPQRSTUVWXYZ012345", "(defun c:ABCDEFGHIJKLMNOPQRSTUVWXYZ012345 (/) (princ))", "name")]
     [InlineData("T", "(defun c:OTHER (/) (princ))", "exactly one")]
     [InlineData("T", "(defun c:T (/) (princ)) (princ)", "exactly one")]
     [InlineData("T", "(defun c:T (a /) (princ))", "no arguments")]
@@ -30,6 +31,9 @@ public class LispTests
     [InlineData("T", "(defun c:T (/) (princ \"x))", "not closed")]
     [InlineData("T", "(defun c:T (/) ;| (princ)) ", "not closed")]
     [InlineData("T", "(defun c:T (/) (mapcar 'apply '(princ) '((1))))", "apply")]
+    [InlineData("T", "(defun c:T (/ f) (setq f (open \"c:/x.txt\" \"w\")) (write-line \"x\" f))", "open")]
+    [InlineData("T", "(defun c:T (/) (getenv \"PATH\"))", "getenv")]
+    [InlineData("T", "(defun c:T (/) (startapp \"notepad\"))", "startapp")]
     [InlineData("T", "(defun c:T (/) (vla-get-activedocument (vlax-get-acad-object)))", "vla-")]
     [InlineData("T", "(defun c:T (/) (vl-file-delete \"x\"))", "vl- string and list")]
     [InlineData("T", "(defun c:T (/) (defun helper () 1) (helper))", "nested defun")]

@@ -189,6 +189,7 @@ public class CommandGuardTests
     [Theory]
     [InlineData("LINE 0,0 10,10", Verdict.Ok)]
     [InlineData("_.LINE 0,0 SAVE", Verdict.Deny)]
+    [InlineData("'-saveas", Verdict.Deny)]
     [InlineData("ERASE (handent \"2A\")", Verdict.Ok)]
     [InlineData("CIRCLE 0,0 (* 2 3)", Verdict.Confirm)]
     [InlineData("!x", Verdict.Confirm)]
