@@ -131,7 +131,7 @@ public class EndToEndTests : IDisposable
                     + "|" + Json.Str(inspected, "units") + "|" + Json.Write(Json.Get(inspected, "extents")));
 
                 Assert.Equal("100,101", Handles(Answer(mcp, "query_entities", "layer", "walls")));
-                Assert.Equal("102", Handles(Answer(mcp, "query_entities", "type", "circle", "window", Json.Parse("[[4,3],[6,5]]"))));
+                Assert.Equal("100,101,103", Handles(Answer(mcp, "query_entities", "window", Json.Parse("[[1.5,-0.5],[3,0.5]]"))));
                 Assert.Equal("103", Handles(Answer(mcp, "query_entities", "handles", new List<object> { "103", "FFF" })));
                 var page = Answer(mcp, "query_entities", "offset", 1, "limit", 2);
                 Assert.Equal("4|2|101,102", Json.Num(page, "count") + "|" + Json.Num(page, "returned") + "|" + Handles(page));

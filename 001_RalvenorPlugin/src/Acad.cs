@@ -436,7 +436,7 @@ namespace Ralvenor.Plugin
             var handles = Json.Arr(a, "handles")?.Select(h => (h as string ?? "").ToUpperInvariant()).ToList();
             var window = Json.Arr(a, "window");
             double[] box = null;
-            if (window != null && window.Count == 2 && Json.Arr(window[0]) == null)
+            if (window != null && window.Count == 2 && Json.Arr(window[0]) != null)
             {
                 var p1 = window[0] as List<object>; var p2 = window[1] as List<object>;
                 if (p1?.Count >= 2 && p2?.Count >= 2
