@@ -75,7 +75,7 @@ namespace Ralvenor.Plugin
             var tools = new RibbonPanelSource { Title = "ParametriCAD " + "0.7.0-ralvenor.12".Replace("0.7.0-", "") };
             tools.Items.Add(Button("עוזר AI", "RALVENOR_AI", "ai", "Claude, GPT או Google, עם המנוי שלכם"));
             tools.Items.Add(Button("פידבק", "RALVENOR_FEEDBACK", "feedback", "פותח את טופס הפידבק באתר"));
-            tools.Items.Add(Button("MELSALIO", "RALVENOR_ELVABEX", "elvabex",
+            tools.Items.Add(Button("MELSALIO", "RALVENOR_ELVABEX", "rtpt",
                 "כלים למשרד מ-ELVABEX, החברה שאני ממייסדיה. נפתח בדפדפן, בלי להעביר שום פרט עליכם"));
 
             var tab = new RibbonTab { Title = "ParametriCAD", Id = TabId };
