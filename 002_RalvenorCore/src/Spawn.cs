@@ -75,12 +75,16 @@ namespace Ralvenor.Core
         }
 
         /// <summary>
-        /// A program on this process's PATH, or Antigravity's WinGet folder under LOCALAPPDATA,
-        /// through the three-argument Find.
+        /// A program on this process's PATH (then, on Windows, the PATH the person's settings hold
+        /// now, so a tool installed while AutoCAD runs is found), or Antigravity's WinGet folder
+        /// under LOCALAPPDATA, through the three-argument Find.
         /// </summary>
         public static string Find(string program)
         {
-            var dirs = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator);
+            var dirs = new List<string>((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                foreach (var target in new[] { EnvironmentVariableTarget.User, EnvironmentVariableTarget.Machine })
+                    dirs.AddRange(Environment.ExpandEnvironmentVariables(Environment.GetEnvironmentVariable("PATH", target) ?? "").Split(';'));
             var found = Find(program, string.Join(";", dirs), Environment.GetEnvironmentVariable("LOCALAPPDATA"));
             if (found != null || Environment.OSVersion.Platform == PlatformID.Win32NT) return found;
             // Outside Windows a program carries no extension: the bare name, in PATH order.
