@@ -102,7 +102,8 @@ public static class MapDrawCore {
     }
     static void InsertPlan(Ctx c, BlockTableRecord def, ObjectId layer) {
         c.R.Blocks++;
-        var refs=def.GetBlockReferenceIds(true,false);
+        // The list can hold references the person erased: only live ones are reused.
+        var refs=def.GetBlockReferenceIds(true,false).Cast<ObjectId>().Where(id=>!id.IsErased).ToList();
         // Existing references only need a redraw. The block is counted either way.
         if (refs.Count>0) { foreach (ObjectId id in refs) ((BlockReference)c.Tr.GetObject(id,OpenMode.ForWrite)).RecordGraphicsModified(true); return; }
         Add(c,c.Ms,new BlockReference(Point3d.Origin,def.ObjectId),layer);

@@ -171,10 +171,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockTableRecordEnumerator GetEnumerator() => new BlockTableRecordEnumerator(entities.Where(id => !id.IsErased).ToList());
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        /// <summary>Every block reference in the drawing that shows this block.</summary>
+        /// <summary>Every block reference in the drawing that shows this block; as in AutoCAD, the list can hold erased ones.</summary>
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
             new ObjectIdCollection(db.Objects.OfType<BlockReference>()
-                .Where(b => !b.erased && b.blockId == ObjectId).Select(b => b.ObjectId).ToArray());
+                .Where(b => b.blockId == ObjectId).Select(b => b.ObjectId).ToArray());
 
         /// <summary>The block's draw order table, made the first time it is asked for.</summary>
         public ObjectId DrawOrderTableId
