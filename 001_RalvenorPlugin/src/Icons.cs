@@ -160,9 +160,9 @@ static class Icons
         int size = (int)Math.Round(px * dpi / 96.0);
         var bmp = new RenderTargetBitmap(size, size, dpi, dpi, PixelFormats.Pbgra32);
         var host = new DrawingVisual();
+        // The bitmap's dpi already maps the px-unit drawing onto size pixels: no second scale.
         using (var dc = host.RenderOpen())
         {
-            dc.PushTransform(new ScaleTransform(dpi / 96.0, dpi / 96.0));
             dc.DrawDrawing(visual.Drawing);
         }
         // The host draws visual.Drawing, not the visual itself, so the edge mode must be set on
