@@ -62,9 +62,9 @@ namespace Ralvenor.Plugin
         // Turn and elapsed are stamped at send, so a message never annotates a later turn.
         private readonly List<Msg> msgs = new List<Msg>();
         /// <summary>
-        /// This holds indexes into msgs of step runs the person unfolded.
+        /// This holds the first message of each step run the person unfolded.
         /// </summary>
-        private readonly HashSet<int> open = new HashSet<int>();
+        private readonly HashSet<Msg> open = new HashSet<Msg>();
         private bool running;
         private int turn;
         private DateTime started;
@@ -80,6 +80,8 @@ namespace Ralvenor.Plugin
         private const string Footer = "הבקשה עוברת לכלי שבחרתם, בחשבון שלכם. כל פקודה = צעד UNDO אחד.";
         private string conversation;
         private int turns;
+        // Advanced by NewConversation: a run still going when it changes keeps off the new one.
+        private int generation;
 
         // Not persisted: a wrong answer fixes itself on AutoCAD's next restart.
         private static bool claudeFallback;
@@ -170,7 +172,8 @@ namespace Ralvenor.Plugin
         private void Build()
         {
             // Build replaces every control and reassigns every control field. Tool states,
-            // messages and conversation fields survive.
+            // messages and conversation fields survive, and so does the text being typed.
+            if (input != null) draft = input.Text;
             root = new Grid();
             rows = 0;
 
@@ -705,10 +708,10 @@ namespace Ralvenor.Plugin
 
         private void NewConversation()
         {
-            turns = 0; conversation = null;
+            turns = 0; conversation = null; generation++;
             // One lock guards both lists, the same one PathAllowed takes on the bridge thread.
             lock (said) { said.Clear(); picked.Clear(); }
-            // open is cleared with msgs because its entries are indexes into msgs.
+            // open is cleared with msgs because its entries are messages of msgs.
             msgs.Clear(); open.Clear();
             RenderChat();
         }
@@ -761,11 +764,11 @@ namespace Ralvenor.Plugin
                     // Runs from earlier turns, and every run once nothing is running, are folded
                     // unless the person opened them. The live turn's steps stay expanded while it
                     // runs.
-                    if ((m.Turn < turn || !running) && !open.Contains(i))
+                    if ((m.Turn < turn || !running) && !open.Contains(m))
                     {
-                        // The run is keyed by the index of its first message in msgs. That is why
-                        // open is cleared whenever msgs is.
-                        int key = i;
+                        // The run is keyed by its first message, which a card removed before it
+                        // does not change. open is cleared whenever msgs is.
+                        Msg key = m;
                         chat.Children.Add(Theme.Styled(new Button
                         {
                             Content = "✓ " + count + " צעדים בשרטוט", HorizontalAlignment = HorizontalAlignment.Left,
@@ -1185,6 +1188,8 @@ namespace Ralvenor.Plugin
             }
             string secret = null;
             bool agyRule = false, retry = false;
+            int mine = generation;
+            Process proc = null;
             try
             {
                 // One bridge is made per pane and kept for all later runs. Its Port and Token stay
@@ -1228,7 +1233,7 @@ namespace Ralvenor.Plugin
                 // The system variables are switched before the child starts, so the first command
                 // it sends already sees them.
                 PrepareAcad(true);
-                Process proc = Process.Start(si);
+                proc = Process.Start(si);
                 // Setting job is what lets Stop kill the child and makes Send refuse a second
                 // request while this one runs.
                 job = proc;
@@ -1264,7 +1269,7 @@ namespace Ralvenor.Plugin
                     // A parser returns non-null only for an error. A later error replaces an
                     // earlier one, so the last reported error is the one shown.
                     if (result != null) error = result;       // non-null only when it is an error: say so, do not swallow it
-                    foreach (AiEvent e in events) Show(e, ref toolRan);
+                    foreach (AiEvent e in events) if (e.What != AiEvent.Kind.Conversation || mine == generation) Show(e, ref toolRan);
                 }
                 // Standard output has already ended here. The wait is only to make ExitCode
                 // readable.
@@ -1303,11 +1308,11 @@ namespace Ralvenor.Plugin
                     if (tail.Length > 600) tail = tail.Substring(tail.Length - 600);
                     Add(Msg.K.Error, tail.Length > 0 ? tail : "כלי ה-AI נעצר.");
                 }
-                // turns counts successful runs only. It goes to Ai.Build on the next send together
-                // with conversation.
-                if (ok) turns++;
+                // turns counts successful runs of this conversation only. It goes to Ai.Build on
+                // the next send together with conversation.
+                if (ok && mine == generation) turns++;
             }
-            catch (Exception ex) { Log.Write("ai: " + ex.GetType().Name + " " + ex.Message); Add(Msg.K.Error, "שגיאה: " + ex.Message); job = null; PrepareAcad(false); }
+            catch (Exception ex) { Log.Write("ai: " + ex.GetType().Name + " " + ex.Message); Add(Msg.K.Error, "שגיאה: " + ex.Message); if (job != null) Spawn.Kill(job.Id); job = null; PrepareAcad(false); }
             finally
             {
                 // Every run ends the same way wherever it ended: the registration and the
@@ -1316,6 +1321,7 @@ namespace Ralvenor.Plugin
                 if (agyRule) { try { Spawn.Run(program, new List<string> { "mcp", "remove", "ralvenor" }, 30 * 1000); } catch (Exception ex) { Log.Write("ai: agy mcp remove " + ex.Message); } }
                 if (agyRule) { try { Ai.RemoveAgyRule(Ai.AgySettings); } catch (Exception ex) { Log.Write("ai: agy rule " + ex.Message); } }
                 if (secret != null) { try { File.Delete(secret); } catch { } }
+                proc?.Dispose();
             }
             // The retry runs only after the finally block, so the token file, the MCP registration
             // and the approval rule are removed first and then created again by the second Run. It
