@@ -16,6 +16,8 @@ namespace Ralvenor.Core {
         public const double MaxSide = 2000.0;
         // Most plans in one import.
         public const int MaxPlans = 40;
+        // Longest plan number, in characters.
+        public const int MaxPlanNumber = 40;
 
         /// <summary>
         /// Any value other than Address, Parcel or Point takes Body's view branch, so View is also
@@ -229,7 +231,7 @@ namespace Ralvenor.Core {
                 error = "אפשר לייבא עד " + MaxPlans + " תוכניות בבת אחת.";
                 return null;
             }
-            if (chosen.Any(x => x.Length > MaxPlans)) { error = "מספר תוכנית ארוך מדי."; return null; }
+            if (chosen.Any(x => x.Length > MaxPlanNumber)) { error = "מספר תוכנית ארוך מדי."; return null; }
             // This step always uses Place.Point with the given point, and o.Place, the address and
             // the parcel are ignored. All list checks come first, so a bad list never builds a
             // body.
