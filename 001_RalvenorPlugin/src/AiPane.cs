@@ -154,9 +154,6 @@ namespace Ralvenor.Plugin
         public void Retheme(bool d)
         {
             dark = d;
-            // The draft is read before Build replaces the box; it is put back by the new box's
-            // Text.
-            if (input != null) draft = input.Text;
             // Clearing first keeps one theme dictionary at a time. The SetResourceReference
             // brushes follow the new one.
             Resources.MergedDictionaries.Clear();
