@@ -5,7 +5,7 @@ using Ralvenor.Core;
 
 static class Program
 {
-    // CONTRACT: a thin stdio transport only — all logic is Ralvenor.Core.McpServer;
+    // A thin stdio transport only — all logic is Ralvenor.Core.McpServer;
     // errors never crash the loop.
     static int Main(string[] args)
     {
@@ -46,7 +46,7 @@ static class Program
         var server = new McpServer((verb, a) => client.Call(verb, a));
         // No BOM, since a leading BOM on stdin or stdout would corrupt the first JSON line.
         var utf8 = new UTF8Encoding(false);
-        // CONTRACT: byte-accurate stdio; LF-terminated JSON responses.
+        // Byte-accurate stdio; LF-terminated JSON responses.
         using (var stdin = new StreamReader(Console.OpenStandardInput(), utf8))
         using (var stdout = new StreamWriter(Console.OpenStandardOutput(), utf8)
         { NewLine = "\n", AutoFlush = true })
