@@ -13,7 +13,7 @@ namespace Ralvenor.Core
         /// This compares references, so only the Plans instance itself counts as plans.
         /// </summary>
         public bool IsPlans { get { return this == Plans; } }
-        public double MaxSide { get { return 2000; } }
+        public double MaxSide { get { return MapImport.MaxSide; } }
         public static readonly ImportKind Parcels = new ImportKind
         {
             Command = "RALVENOR_PARCELS", Title = "גושים וחלקות", DefaultLayer = "IMPORT-PARCELS",

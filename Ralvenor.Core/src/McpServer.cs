@@ -181,7 +181,7 @@ namespace Ralvenor.Core {
         /// <summary>
         /// A version listed here is echoed back to the client. Any other gets ProtocolVersion.
         /// </summary>
-        static readonly string[] Supported = { "2025-06-18", "2025-03-26", "2024-11-05" };
+        static readonly string[] Supported = { ProtocolVersion, "2025-03-26", "2024-11-05" };
 
         public McpServer(Func<string, Dictionary<string, object>, object> call) {
             this.call = call;
