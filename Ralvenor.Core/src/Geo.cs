@@ -64,9 +64,9 @@ namespace Ralvenor.Core
             double s = Math.Sin(lat * Rad);
             double psi = Math.Atan2(Math.Sinh(Atanh(s) - t * Atanh(t * s)), 1);
             // With no easting term, this is the scaled distance along the central meridian.
-            double xi = 0, eta = psi;
-            for (int j = 1; j <= 3; j++) eta += Al[j - 1] * Math.Sin(2 * j * psi) * Math.Cosh(2 * j * xi);
-            return K0 * A * eta;
+            double eta = 0, xi = psi;
+            for (int j = 1; j <= 3; j++) xi += Al[j - 1] * Math.Sin(2 * j * psi) * Math.Cosh(2 * j * eta);
+            return K0 * A * xi;
         }
         /// <summary>
         /// The northing of the origin latitude. It is added back in the inverse, so a northing of

@@ -47,10 +47,10 @@ namespace Ralvenor.Core
             a.Attribution = Strs(Json.Arr(v, "attribution"));
             a.Sources = Strs(Json.Arr(v, "sources"));
             a.Found = Json.Str(v, "found");
-            var pkg = Json.Get(v, "parcel", "gush");
-            var phk = Json.Get(v, "parcel", "helka");
+            var parcelGush = Json.Get(v, "parcel", "gush");
+            var parcelHelka = Json.Get(v, "parcel", "helka");
             // Gush and helka are set only as a pair; if either is missing, both stay null.
-            if (pkg != null && phk != null) { a.ParcelGush = NumOrStr(pkg); a.ParcelHelka = NumOrStr(phk); }
+            if (parcelGush != null && parcelHelka != null) { a.ParcelGush = NumOrStr(parcelGush); a.ParcelHelka = NumOrStr(parcelHelka); }
 
             var f = Json.Get(v, "features");
             foreach (var x in Json.Arr(f, "parcels") ?? new List<object>())
@@ -67,11 +67,11 @@ namespace Ralvenor.Core
                 var l = LineOf(Json.Arr(x, "pts"), true);
                 if (l == null) continue;
                 l.Label = Json.Str(x, "label"); l.LabelPt = Pt(Json.Get(x, "label_pt"));
-                var wg = NumOrStr(Json.Get(x, "gush"));
-                var skip = Json.Num(x, "suffix") ?? 0;
+                var gush = NumOrStr(Json.Get(x, "gush"));
+                var suffix = Json.Num(x, "suffix") ?? 0;
                 // A positive suffix goes after a slash, so gush 6106 with suffix 2 gives "6106/2";
                 // without a gush the suffix is ignored.
-                l.Gush = wg == null ? null : skip > 0 ? wg + "/" + NumOrStr(skip) : wg;
+                l.Gush = gush == null ? null : suffix > 0 ? gush + "/" + NumOrStr(suffix) : gush;
                 a.Gush.Add(l);
             }
             foreach (var x in Json.Arr(f, "buildings") ?? new List<object>())

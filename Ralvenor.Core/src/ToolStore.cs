@@ -51,8 +51,8 @@ namespace Ralvenor.Core
             var tool = new SavedTool { Name = Path.GetFileNameWithoutExtension(file) };
             try
             {
-                string text = TextFile(tool.Name);
-                tool.Explanation = File.Exists(text) ? File.ReadAllText(text) : "";
+                string textFile = TextFile(tool.Name);
+                tool.Explanation = File.Exists(textFile) ? File.ReadAllText(textFile) : "";
                 // A file edited outside the palette lists as not intact, with the reason.
                 tool.Problem = Lisp.Check(tool.Name, File.ReadAllText(file));
             }
