@@ -127,9 +127,9 @@ public class AiTests
             "{\"type\":\"message\",\"role\":\"assistant\",\"content\":\"Sorry.\",\"delta\":true}",
         };
         var events = new List<AiEvent>();
-        string gemini = "";
-        foreach (var line in lines) Assert.Null(Ai.AgyLine(line, events, ref gemini));
-        Assert.Equal(error, Ai.AgyLine(result, events, ref gemini));
+        string pending = "";
+        foreach (var line in lines) Assert.Null(Ai.AgyLine(line, events, ref pending));
+        Assert.Equal(error, Ai.AgyLine(result, events, ref pending));
         Assert.Equal(new[] { "Conversation g-1", "Said Drawing.", "Action ▸ command_line {\"command\":\"LINE\"}", "Error no drawing", "Said Sorry." },
                      events.Select(e => e.What + " " + e.Value));
     }

@@ -390,10 +390,10 @@ namespace Ralvenor.Core
 
         /// <summary>
         /// One line of Antigravity's stream-json, Gemini CLI's format (init, message, tool_use,
-        /// tool_result, error, result). Assistant text comes in pieces: they gather in gemini and
+        /// tool_result, error, result). Assistant text comes in pieces: they gather in pending and
         /// are said as one when anything else arrives. Returns the error of a failed result.
         /// </summary>
-        public static string AgyLine(string line, List<AiEvent> events, ref string gemini)
+        public static string AgyLine(string line, List<AiEvent> events, ref string pending)
         {
             object msg;
             if (!Json.TryParse(line, out msg)) return null;
@@ -401,11 +401,11 @@ namespace Ralvenor.Core
             if (type == "message" && Json.Str(msg, "role") != "assistant") return null;
             if (type == "message")
             {
-                gemini = (gemini ?? "") + Json.Str(msg, "content");
+                pending = (pending ?? "") + Json.Str(msg, "content");
                 if (Json.Bool(msg, "delta")) return null;
             }
-            if ((gemini ?? "").Trim().Length > 0) events.Add(new AiEvent(AiEvent.Kind.Said, gemini.Trim()));
-            gemini = "";
+            if ((pending ?? "").Trim().Length > 0) events.Add(new AiEvent(AiEvent.Kind.Said, pending.Trim()));
+            pending = "";
             switch (type)
             {
                 case "init":

@@ -1250,7 +1250,7 @@ namespace Ralvenor.Plugin
                 drainErr.Start();
 
                 List<AiEvent> events = new List<AiEvent>();
-                string error = null, gemini = "";
+                string error = null, pending = "";
                 bool toolRan = false;
                 string raw;
                 // This reads until the child closes standard output, normally when it exits. Each
@@ -1262,7 +1262,7 @@ namespace Ralvenor.Plugin
                     string result = null;
                     if (p == Provider.Claude) result = Ai.ClaudeLine(raw, events, ref toolRan);
                     else if (p == Provider.Codex) Ai.CodexLine(raw, events);
-                    else result = Ai.AgyLine(raw, events, ref gemini);
+                    else result = Ai.AgyLine(raw, events, ref pending);
                     // A parser returns non-null only for an error. A later error replaces an
                     // earlier one, so the last reported error is the one shown.
                     if (result != null) error = result;       // non-null only when it is an error: say so, do not swallow it
