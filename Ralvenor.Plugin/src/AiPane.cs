@@ -43,8 +43,7 @@ namespace Ralvenor.Plugin
         private Grid root;
         private int rows;
         /// <summary>
-        /// These four arrays are indexed by (int)Provider, one slot per tool. AgyWindow writes slot
-        /// 2 directly, so that must stay Antigravity's slot.
+        /// These four arrays are indexed by (int)Provider, one slot per tool.
         /// </summary>
         private readonly St[] state = new St[3];
         private readonly ToolStatus[] found = new ToolStatus[3];
@@ -221,9 +220,9 @@ namespace Ralvenor.Plugin
                 StackPanel card = new StackPanel();
                 WrapPanel line = new WrapPanel();
                 line.Children.Add(new TextBlock { Text = "יש גרסה חדשה (" + latest.Replace("0.7.0-", "") + ")", FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
-                line.Children.Add(Small("להורדה", "https://cadvendor.example/cad/autocad-plugins.html", delegate
+                line.Children.Add(Small("להורדה", Updates.Download, delegate
                 {
-                    if (Updates.AllowedUrl("https://cadvendor.example/cad/autocad-plugins.html")) Browse("https://cadvendor.example/cad/autocad-plugins.html");
+                    if (Updates.AllowedUrl(Updates.Download)) Browse(Updates.Download);
                 }));
                 // At most eight notes are shown; more is how many were left out, shown as a single
                 // "more" line.
@@ -640,10 +639,8 @@ namespace Ralvenor.Plugin
                     if (!status.SignedIn) continue;
                     Ui(delegate
                     {
-                        // Slot 2 is written directly here, while everywhere else the slot is
-                        // (int)Provider.Antigravity. The two must agree.
-                        found[2] = status;
-                        state[2] = St.Ready;
+                        found[(int)Provider.Antigravity] = status;
+                        state[(int)Provider.Antigravity] = St.Ready;
                         RenderChip();
                         Add(Msg.K.Info, "מחוברים לגוגל. אפשר לכתוב בקשה.");
                     });
@@ -651,8 +648,8 @@ namespace Ralvenor.Plugin
                 }
                 Ui(delegate
                 {
-                    state[2] = St.Failed;
-                    failure[2] = "ההתחברות לא הושלמה. נסו שוב, או התחברו בעצמכם לפי ההוראות.";
+                    state[(int)Provider.Antigravity] = St.Failed;
+                    failure[(int)Provider.Antigravity] = "ההתחברות לא הושלמה. נסו שוב, או התחברו בעצמכם לפי ההוראות.";
                     RenderChip();
                 });
             }) { IsBackground = true, Name = "ralvenor-agy-wait" }.Start();

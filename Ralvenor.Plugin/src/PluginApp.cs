@@ -27,7 +27,7 @@ namespace Ralvenor.Plugin
 
             try
             {
-                Log.Write($"start: plugin 0.7.0-ralvenor.12, AutoCAD {AcadVersion}, "
+                Log.Write($"start: plugin {Core.Version.Text}, AutoCAD {AcadVersion}, "
                     + $"{(Environment.Is64BitProcess ? "x64" : "x86")}, .NET {Environment.Version}");
                 // All the steps share one try, so a throw skips every later step. A failing ribbon
                 // install, for example, also means no update notice.

@@ -72,7 +72,7 @@ namespace Ralvenor.Plugin
                 "GovMap או Google Maps בחלון צד, במקום שעל המסך. להתמצאות בלבד, לא נשמר בשרטוט"));
 
             // The panel title drops the "0.7.0-" prefix, so "0.7.0-ralvenor.12" shows as "ralvenor.12".
-            var tools = new RibbonPanelSource { Title = "ParametriCAD " + "0.7.0-ralvenor.12".Replace("0.7.0-", "") };
+            var tools = new RibbonPanelSource { Title = "ParametriCAD " + Core.Version.Text.Replace("0.7.0-", "") };
             tools.Items.Add(Button("עוזר AI", "RALVENOR_AI", "ai", "Claude, GPT או Google, עם המנוי שלכם"));
             tools.Items.Add(Button("פידבק", "RALVENOR_FEEDBACK", "feedback", "פותח את טופס הפידבק באתר"));
             tools.Items.Add(Button("MELSALIO", "RALVENOR_ELVABEX", "rtpt",
