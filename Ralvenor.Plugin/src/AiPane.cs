@@ -19,10 +19,9 @@ using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using ModifierKeys = System.Windows.Input.ModifierKeys;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using PadKeys = System.Windows.Input.Keyboard;
+using Keyboard = System.Windows.Input.Keyboard;
 using Path = System.IO.Path;
 using Visibility = System.Windows.Visibility;
-using WinGrid = System.Windows.Controls.Grid;
 
 namespace Ralvenor.Plugin
 {
@@ -255,7 +254,7 @@ namespace Ralvenor.Plugin
             toolsPanel = new StackPanel { Margin = new Thickness(8, 4, 8, 0) };
             Add(new ScrollViewer { Content = toolsPanel, MaxHeight = 170, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
-            WinGrid inputRow = new WinGrid { Margin = new Thickness(8, 6, 8, 0) };
+            Grid inputRow = new Grid { Margin = new Thickness(8, 6, 8, 0) };
             inputRow.ColumnDefinitions.Add(new ColumnDefinition());
             inputRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             input = new TextBox
@@ -277,7 +276,7 @@ namespace Ralvenor.Plugin
             {
                 // The modifier must be exactly Ctrl, so Ctrl+Shift+Enter still writes a line.
                 // Handled stops the box from inserting the newline.
-                if (e.Key == System.Windows.Input.Key.Enter && PadKeys.Modifiers == ModifierKeys.Control)
+                if (e.Key == System.Windows.Input.Key.Enter && Keyboard.Modifiers == ModifierKeys.Control)
                 {
                     e.Handled = true;
                     Send();
@@ -292,7 +291,7 @@ namespace Ralvenor.Plugin
             field.Children.Add(hint);
             send = Theme.Styled(new Button { MinWidth = 56, Padding = new Thickness(10, 0, 10, 0), ToolTip = "Ctrl+Enter. " + Footer, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Bottom }, "Primary");
             send.Click += delegate { if (running) Stop(); else Send(); };
-            WinGrid.SetColumn(send, 1);
+            Grid.SetColumn(send, 1);
             inputRow.Children.Add(field);
             inputRow.Children.Add(send);
             Add(inputRow);

@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.Windows;
 using Ralvenor.Core;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using RibbonOrientation = System.Windows.Controls.Orientation;
 
 namespace Ralvenor.Plugin
 {
@@ -117,7 +116,7 @@ namespace Ralvenor.Plugin
             var b = new RibbonButton
             {
                 Text = text, ShowText = true, ShowImage = true,
-                Size = RibbonItemSize.Large, Orientation = RibbonOrientation.Vertical,
+                Size = RibbonItemSize.Large, Orientation = System.Windows.Controls.Orientation.Vertical,
                 ToolTip = tip + " (" + command + ")",
                 CommandParameter = "_" + command + " ",
                 CommandHandler = new Handler(),
