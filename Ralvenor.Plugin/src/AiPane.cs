@@ -184,7 +184,6 @@ namespace Ralvenor.Plugin
             dots = new Ellipse[3];
             foreach (Provider p in Enum.GetValues(typeof(Provider)))
             {
-                Provider local = p;
                 dots[(int)p] = new Ellipse { Width = 6, Height = 6, Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center };
                 StackPanel face = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
                 face.Children.Add(dots[(int)p]);
@@ -198,12 +197,12 @@ namespace Ralvenor.Plugin
                 {
                     // Re-checking the provider that is already current neither resets the
                     // conversation nor probes again.
-                    if (local == Current) return;
-                    Current = local;
+                    if (p == Current) return;
+                    Current = p;
                     // A new tool starts a new conversation, since conversation and turns belong to
                     // the tool that produced them.
                     NewConversation();
-                    Check(local);
+                    Check(p);
                 };
                 row.Children.Add(segs[(int)p]);
             }
@@ -731,15 +730,14 @@ namespace Ralvenor.Plugin
                         "מדוד את השטח של הפוליליין שבחרתי",
                         "העבר את כל הטקסטים לשכבה TEXT",
                     };
-                    foreach (string ex in examples)
+                    foreach (string example in examples)
                     {
-                        string local = ex;
-                        Button b = new Button { Content = local, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 4), Height = double.NaN, Padding = new Thickness(8, 3, 8, 3), MinWidth = 0, FontSize = 12 };
+                        Button b = new Button { Content = example, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 4), Height = double.NaN, Padding = new Thickness(8, 3, 8, 3), MinWidth = 0, FontSize = 12 };
                         b.Click += delegate
                         {
-                            input.Text = local;
+                            input.Text = example;
                             input.Focus();
-                            input.CaretIndex = local.Length;
+                            input.CaretIndex = example.Length;
                         };
                         chat.Children.Add(b);
                     }
@@ -761,12 +759,11 @@ namespace Ralvenor.Plugin
                     {
                         // The run is keyed by its first message, which a card removed before it
                         // does not change. open is cleared whenever msgs is.
-                        Msg key = m;
                         chat.Children.Add(Theme.Styled(new Button
                         {
                             Content = "✓ " + count + " צעדים בשרטוט", HorizontalAlignment = HorizontalAlignment.Left,
                             Margin = new Thickness(4, 4, 0, 0),
-                        }, "Link").Also(delegate(Button b) { b.Click += delegate { open.Add(key); RenderChat(); }; }));
+                        }, "Link").Also(delegate(Button b) { b.Click += delegate { open.Add(m); RenderChat(); }; }));
                     }
                     else
                     {
@@ -1048,15 +1045,15 @@ namespace Ralvenor.Plugin
                 string name = t.Name;
                 // Whether code is shown is remembered by name, ignoring case. It survives rebuilds
                 // of the list.
-                bool folded = codeOpen.Contains(name);
+                bool shown = codeOpen.Contains(name);
                 // Remove returns false when the name was absent, so one click both folds and
                 // unfolds.
-                bar.Children.Add(LinkButton(folded ? "הסתרת הקוד" : "הקוד", delegate { if (!codeOpen.Remove(name)) codeOpen.Add(name); RenderTools(); }));
+                bar.Children.Add(LinkButton(shown ? "הסתרת הקוד" : "הקוד", delegate { if (!codeOpen.Remove(name)) codeOpen.Add(name); RenderTools(); }));
                 // Run is offered only for an intact command; delete and view are always offered.
                 if (t.Intact) bar.Children.Add(LinkButton("הרצה", delegate { MyTools.Run(name); }));
                 bar.Children.Add(LinkButton("מחיקה", delegate { DeleteTool(name); }));
                 body.Children.Add(bar);
-                if (folded) body.Children.Add(CodeBox(ToolStore.Code(t)));
+                if (shown) body.Children.Add(CodeBox(ToolStore.Code(t)));
                 toolsPanel.Children.Add(Theme.Styled(new Border { Child = body }, "Bubble.Ai"));
             }
         }

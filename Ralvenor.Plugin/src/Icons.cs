@@ -144,17 +144,17 @@ static class Icons
         string ink = dark ? "#DCE1E8" : "#3A3F47";
 
         var visual = new DrawingVisual();
-        bool light;
+        bool smooth;
         using (var dc = visual.RenderOpen())
         {
             // Every icon is authored on a 16-unit grid. px 32 scales it by 2, and px 24 by 1.5.
             dc.PushTransform(new ScaleTransform(px / 16.0, px / 16.0));
-            light = Paint(dc, name, ink, px);
+            smooth = Paint(dc, name, ink, px);
         }
         // Paint returns true only for icons with curves. Straight-line icons are drawn aliased so
         // that 1-unit strokes on .5 coordinates fill exactly one pixel row or column instead of
         // blurring across two.
-        RenderOptions.SetEdgeMode(visual, light ? EdgeMode.Unspecified : EdgeMode.Aliased);
+        RenderOptions.SetEdgeMode(visual, smooth ? EdgeMode.Unspecified : EdgeMode.Aliased);
 
         // Pixel size of the bitmap: px 16 at 144 dpi gives 24, and at 120 dpi gives 20.
         int size = (int)Math.Round(px * dpi / 96.0);
@@ -167,7 +167,7 @@ static class Icons
         }
         // The host draws visual.Drawing, not the visual itself, so the edge mode must be set on
         // the host too.
-        RenderOptions.SetEdgeMode(host, light ? EdgeMode.Unspecified : EdgeMode.Aliased);
+        RenderOptions.SetEdgeMode(host, smooth ? EdgeMode.Unspecified : EdgeMode.Aliased);
 
         bmp.Render(host);
         bmp.Freeze();
