@@ -67,8 +67,7 @@ namespace Ralvenor.Plugin
         private readonly Contols.RadioButton split = new Contols.RadioButton { GroupName = "planLayers" };
         private readonly Contols.RadioButton single = new Contols.RadioButton { GroupName = "planLayers" };
         private readonly List<Contols.RadioButton> intervals = new List<Contols.RadioButton>();
-        private readonly Contols.TextBlock oneMetre = Theme.Note(
-            "קווים כל מטר מחושבים מנתוני גובה שנמדדו מהחלל ברשת של כ-30 מטר, עם סטייה של כמה מטרים. בין נקודות המדידה הקווים מוחלקים, ולכן הם מראים את צורת השטח הכללית ולא גובה מדויק. לא לתכנון מפלסים, ניקוז או כמויות עפר: לזה צריך מדידה של מודד מוסמך.");
+        private readonly Contols.TextBlock oneMetre = Theme.Note(ImportOptions.OneMetreWarning);
         private readonly Contols.CheckBox elevLabels = new Contols.CheckBox { Content = "תוויות גובה על כל קו חמישי" };
 
         private readonly Contols.RadioButton newLayer = new Contols.RadioButton { Content = "שכבה חדשה", GroupName = "dest" };
@@ -214,8 +213,7 @@ namespace Ralvenor.Plugin
             // The box is worked out here only for its message and then thrown away. Run checks the
             // view again when the import starts.
             if (view == null) return Theme.Note("אין כרגע מבט מלמעלה על השרטוט.");
-            double[] box;
-            string problem = MapImport.ViewBox(view[0], view[1], view[2], view[3], kind.MaxSide, out box);
+            string problem = MapImport.ViewBox(view[0], view[1], view[2], view[3], kind.MaxSide, out _);
             return Theme.Note(problem ?? "האזור שעל המסך: " + Math.Round(view[2]) + " על " + Math.Round(view[3]) + " מטר.");
         }
 
@@ -344,7 +342,7 @@ namespace Ralvenor.Plugin
             if (!Json.Bool(answer, "ok"))
             {
                 Say("החיפוש לא הצליח: " + MapImport.Reason(Json.Str(answer, "reason") ?? "error",
-                    ((List<object>)Json.Arr(answer, "sources") ?? new List<object>()).OfType<string>().ToList()), true);
+                    (Json.Arr(answer, "sources") ?? new List<object>()).OfType<string>().ToList()), true);
                 Refresh();
                 return;
             }
@@ -696,7 +694,7 @@ namespace Ralvenor.Plugin
             if (!Json.Bool(answer, "ok"))
             {
                 Say("הייבוא לא הצליח: " + MapImport.Reason(Json.Str(answer, "reason") ?? "error",
-                    ((List<object>)Json.Arr(answer, "sources") ?? new List<object>()).OfType<string>().ToList()), true);
+                    (Json.Arr(answer, "sources") ?? new List<object>()).OfType<string>().ToList()), true);
                 Refresh();
                 return;
             }

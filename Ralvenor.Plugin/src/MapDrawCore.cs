@@ -20,7 +20,7 @@ public static class MapDrawCore {
             } else if (kind.IsPlans) Plans(c,o,a);
             var attr=a.Attribution.ToList();
             // The note on one-metre contours is added only at a 1.0 interval.
-            if (kind==ImportKind.Contours && a.ContourInterval==1.0) attr.Add("קווים כל מטר מחושבים מנתוני גובה שנמדדו מהחלל ברשת של כ-30 מטר, עם סטייה של כמה מטרים. בין נקודות המדידה הקווים מוחלקים, ולכן הם מראים את צורת השטח הכללית ולא גובה מדויק. לא לתכנון מפלסים, ניקוז או כמויות עפר: לזה צריך מדידה של מודד מוסמך.");
+            if (kind==ImportKind.Contours && a.ContourInterval==1.0) attr.Add(ImportOptions.OneMetreWarning);
             if (attr.Count>0 && a.Bbox!=null) {
                 var la=Layer(c,"IMPORT-ATTRIBUTION",8);
                 // The note is placed two text heights below the box's left corner. Its width is

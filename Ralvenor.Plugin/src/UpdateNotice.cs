@@ -45,7 +45,6 @@ namespace Ralvenor.Plugin
             if (found == null) return;
             try
             {
-                int _;
                 doc.Editor.WriteMessage("\n" + Updates.Line(found, Updates.WhatsNew(1, out _).Count > 0) + "\n");
             }
             catch (Exception ex) { Log.Write("updates: line " + ex.Message); }
