@@ -2,7 +2,6 @@ using System;
 // AutoCAD's Runtime namespace has an Exception too: a plain catch means any exception.
 using Exception = System.Exception;
 using Ralvenor.Core;
-using Acad = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
