@@ -3,9 +3,9 @@ using Ralvenor.Core; using Dp=Ralvenor.Core.Draw; using M=Ralvenor.Core.MapImpor
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq;
 namespace Ralvenor.Plugin;
 public static class MapDrawCore {
-    sealed class Ctx { public Database Db=null!; public Transaction Tr=null!; public BlockTableRecord Ms=null!; public ObjectId Style; public double Th; public DrawResult R=new(); }
+    sealed class Ctx { public Database Db=null!; public Transaction Tr=null!; public BlockTableRecord Ms=null!; public ObjectId Style; public double TextHeight; public DrawResult Result=new(); }
     public static DrawResult Draw(Database db, ImportKind kind, ImportOptions o, MapAnswer a, bool dark) {
-        var c=new Ctx { Db=db, Th=a.TextHeight };
+        var c=new Ctx { Db=db, TextHeight=a.TextHeight };
         using (var tr=db.TransactionManager.StartTransaction()) {
             c.Tr=tr; c.Ms=(BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             c.Style=TextStyle(c,"RALVENOR-HEB");
@@ -25,7 +25,7 @@ public static class MapDrawCore {
                 var la=Layer(c,"IMPORT-ATTRIBUTION",8);
                 // The note is placed two text heights below the box's left corner. Its width is
                 // 80% of the box width.
-                var t=Text(c,Dp.MText(attr.ToArray()),new[]{a.Bbox[0],a.Bbox[1]-c.Th*2});
+                var t=Text(c,Dp.MText(attr.ToArray()),new[]{a.Bbox[0],a.Bbox[1]-c.TextHeight*2});
                 t.Attachment=AttachmentPoint.TopLeft; t.Width=(a.Bbox[2]-a.Bbox[0])*0.8;
                 Add(c,c.Ms,t,la);
             }
@@ -34,23 +34,23 @@ public static class MapDrawCore {
             tr.Commit();
         }
         // Hatch failures are logged only after the transaction has closed.
-        foreach (var f in c.R.Failures) Log.Write("import: hatch failed: "+f);
-        return c.R;
+        foreach (var f in c.Result.Failures) Log.Write("import: hatch failed: "+f);
+        return c.Result;
     }
     // --- parcels & blocks ---
     static void Parcels(Ctx c, ImportOptions o, MapAnswer a) {
-        var newG=Layer(c,o.LayerName,94,lw:LineWeight.LineWeight018);
+        var parcelLayer=Layer(c,o.LayerName,94,lw:LineWeight.LineWeight018);
         // Blocks get their own layer only when NewLayer is set. Otherwise they share the parcel
         // layer.
-        var g=o.NewLayer?Layer(c,"IMPORT-GUSH",96,lw:LineWeight.LineWeight050):newG;
+        var gushLayer=o.NewLayer?Layer(c,"IMPORT-GUSH",96,lw:LineWeight.LineWeight050):parcelLayer;
         foreach (var p in a.Gush) {
-            Add(c,c.Ms,Poly(p.Pts,true),g);
-            if (o.ParcelNumbers && p.LabelPt!=null) if ((p.Gush??p.Label)!=null) Label(c,c.Ms,"RALVENOR-GUSH",p.LabelPt,g,new(){{"GUSH",p.Gush??(p.Label??"").Replace("גוש ","")}},null);
+            Add(c,c.Ms,Poly(p.Pts,true),gushLayer);
+            if (o.ParcelNumbers && p.LabelPt!=null) if ((p.Gush??p.Label)!=null) Label(c,c.Ms,"RALVENOR-GUSH",p.LabelPt,gushLayer,new(){{"GUSH",p.Gush??(p.Label??"").Replace("גוש ","")}},null);
         }
         foreach (var p in a.Parcels) {
-            Add(c,c.Ms,Poly(p.Pts,true),newG);
+            Add(c,c.Ms,Poly(p.Pts,true),parcelLayer);
             if (o.ParcelNumbers && p.LabelPt!=null && p.Label!=null)
-                Label(c,c.Ms,"RALVENOR-PARCEL",p.LabelPt,newG,new(){{"PARCEL_NUM",p.Helka??p.Label.Split('/').Last()},{"GUSH",p.Gush??p.Label.Split('/').First()},{"LEGAL_AREA",p.LegalArea==null?"":p.LegalArea.Value.ToString("0.##",CultureInfo.InvariantCulture)}},null);
+                Label(c,c.Ms,"RALVENOR-PARCEL",p.LabelPt,parcelLayer,new(){{"PARCEL_NUM",p.Helka??p.Label.Split('/').Last()},{"GUSH",p.Gush??p.Label.Split('/').First()},{"LEGAL_AREA",p.LegalArea==null?"":p.LegalArea.Value.ToString("0.##",CultureInfo.InvariantCulture)}},null);
         }
     }
     // --- plans ---
@@ -89,7 +89,7 @@ public static class MapDrawCore {
                 if (p.LabelPt!=null) Add(c,owner,Text(c,Dp.PlanLabel(p),p.LabelPt),L(o.Gvul?"GVUL":la));
             }
             if (o.PlanBlock) InsertPlan(c,owner,main);
-            c.R.Plans.Add(p.Number);
+            c.Result.Plans.Add(p.Number);
         }
     }
     static BlockTableRecord PlanBlock(Ctx c, MapPlan p) {
@@ -101,7 +101,7 @@ public static class MapDrawCore {
         t.Add(r); c.Tr.AddNewlyCreatedDBObject(r,true); return r;
     }
     static void InsertPlan(Ctx c, BlockTableRecord def, ObjectId layer) {
-        c.R.Blocks++;
+        c.Result.Blocks++;
         // The list can hold references the person erased: only live ones are reused.
         var refs=def.GetBlockReferenceIds(true,false).Cast<ObjectId>().Where(id=>!id.IsErased).ToList();
         // Existing references only need a redraw. The block is counted either way.
@@ -118,28 +118,28 @@ public static class MapDrawCore {
         try { Hatch(c,owner,rings,pattern,angle,col,layer,false); return true; }
         catch (Exception e) {
             // lines the kernel cannot pattern: do without them
-            if (pattern!="SOLID") { c.R.StripesSkipped++; Log.Write("import: stripes skipped, plan "+p.Number+" cell "+cell.Num+": "+e.Message); return false; }
-            var first=e.Message;
-            // Retry with real polyline boundaries. `first` always ends up holding the most recent
+            if (pattern!="SOLID") { c.Result.StripesSkipped++; Log.Write("import: stripes skipped, plan "+p.Number+" cell "+cell.Num+": "+e.Message); return false; }
+            var lastError=e.Message;
+            // Retry with real polyline boundaries. `lastError` always ends up holding the most recent
             // error message.
-            try { Hatch(c,owner,rings,pattern,angle,col,layer,true); return true; } catch (Exception e2) { first=e2.Message; } // poly boundary for the loops too
+            try { Hatch(c,owner,rings,pattern,angle,col,layer,true); return true; } catch (Exception e2) { lastError=e2.Message; } // poly boundary for the loops too
             var extra=new List<Hatch>(); bool separately=false;
             // with holes: separate loops could swap holes; parts without holes can repair apart
-            if (rings.Count>1 && Enumerable.Range(0,rings.Count).Any(i=>IsHole(rings,i))) first+=" (the cell has holes)";
+            if (rings.Count>1 && Enumerable.Range(0,rings.Count).Any(i=>IsHole(rings,i))) lastError+=" (the cell has holes)";
             else if (rings.Count>1) { separately=true;
                 foreach (var r in rings) {
-                    try { extra.Add(Hatch(c,owner,new List<List<double[]>>{r},pattern,angle,col,layer,false)); continue; } catch (Exception e3) { first=e3.Message; }
+                    try { extra.Add(Hatch(c,owner,new List<List<double[]>>{r},pattern,angle,col,layer,false)); continue; } catch (Exception e3) { lastError=e3.Message; }
                     // A ring that fails both ways cancels the per-ring approach. The hatches
                     // already made for earlier rings are removed below.
-                    try { extra.Add(Hatch(c,owner,new List<List<double[]>>{r},pattern,angle,col,layer,true)); } catch (Exception e4) { first=e4.Message; separately=false; break; }
+                    try { extra.Add(Hatch(c,owner,new List<List<double[]>>{r},pattern,angle,col,layer,true)); } catch (Exception e4) { lastError=e4.Message; separately=false; break; }
                 }
             }
             // Reached only when every ring got its own hatch.
             if (separately) return true;
             // Hatch() counted each of these hatches, so the count is taken back as they are
             // erased.
-            foreach (var h in extra) { h.Erase(); c.R.Count--; }
-            c.R.Failed++; c.R.Failures.Add(new HatchFailure { Plan=p.Number, Cell=cell.Num, Pattern=pattern, Error=first, Vertices=rings.Select(r=>r.Count).ToArray() });
+            foreach (var h in extra) { h.Erase(); c.Result.Count--; }
+            c.Result.Failed++; c.Result.Failures.Add(new HatchFailure { Plan=p.Number, Cell=cell.Num, Pattern=pattern, Error=lastError, Vertices=rings.Select(r=>r.Count).ToArray() });
             return false; }
     }
     static bool IsHole(List<List<double[]>> rings, int i) {
@@ -175,7 +175,7 @@ public static class MapDrawCore {
                 foreach (var v in r.Concat(new[]{r[0]})) { pts.Add(new Point2d(v[0],v[1])); bulges.Add(0); }
                 h.AppendLoop(type|HatchLoopTypes.Polyline,pts,bulges);
             }
-            h.EvaluateHatch(true); h.Color=color; h.Transparency=new Transparency(255); c.R.Count++; return h;
+            h.EvaluateHatch(true); h.Color=color; h.Transparency=new Transparency(255); c.Result.Count++; return h;
         } catch { h.Erase(); throw; } finally { foreach (var x in helpers) x.Erase(); }
     }
     // --- labels (block + attributes) ---
@@ -183,7 +183,7 @@ public static class MapDrawCore {
         var id=LabelBlock(c,block);
         // Attribute heights are in block units. With text height 6 the scale is 2, so a CELLNO
         // height of 3.0 becomes 6.
-        var br=new BlockReference(new Point3d(at[0],at[1],0),id) { ScaleFactors=new Scale3d(c.Th/3) };
+        var br=new BlockReference(new Point3d(at[0],at[1],0),id) { ScaleFactors=new Scale3d(c.TextHeight/3) };
         Add(c,owner,br,layer);
         foreach (ObjectId aid in (BlockTableRecord)c.Tr.GetObject(id,OpenMode.ForRead)) {
             if (c.Tr.GetObject(aid,OpenMode.ForRead) is not AttributeDefinition ad || ad.Constant) continue;
@@ -286,6 +286,6 @@ public static class MapDrawCore {
         for (int i=0;i<pts.Count;i++) p.AddVertexAt(i,new Point2d(pts[i][0],pts[i][1]),0,0,0);
         p.Closed=closed; return p;
     }
-    static MText Text(Ctx c, string contents, double[] at) => new MText { Contents=contents, Location=new Point3d(at[0],at[1],0), TextHeight=c.Th, TextStyleId=c.Style, Attachment=AttachmentPoint.MiddleCenter };
-    static void Add(Ctx c, BlockTableRecord owner, Entity e, ObjectId layer) { e.LayerId=layer; owner.AppendEntity(e); c.Tr.AddNewlyCreatedDBObject(e,true); c.R.Count++; }
+    static MText Text(Ctx c, string contents, double[] at) => new MText { Contents=contents, Location=new Point3d(at[0],at[1],0), TextHeight=c.TextHeight, TextStyleId=c.Style, Attachment=AttachmentPoint.MiddleCenter };
+    static void Add(Ctx c, BlockTableRecord owner, Entity e, ObjectId layer) { e.LayerId=layer; owner.AppendEntity(e); c.Tr.AddNewlyCreatedDBObject(e,true); c.Result.Count++; }
 }
