@@ -63,7 +63,7 @@ namespace Ralvenor.Plugin
         private readonly Contols.CheckBox yeud = new Contols.CheckBox { Content = "שם הייעוד בתווית" };
         private readonly Contols.CheckBox planBlock = new Contols.CheckBox { Content = "כל תוכנית כבלוק אחד" };
         private readonly Contols.CheckBox finalOnly = new Contols.CheckBox { Content = "רק ייעודים בתוקף (תוויות של תוכנית ישנה שמוסתרות מתחת לחדשה לא נכנסות)" };
-        private readonly Contols.CheckBox c996 = new Contols.CheckBox { Content = "לצבוע גם \"מגבלות בנייה ופיתוח\" (996)" };
+        private readonly Contols.CheckBox include996 = new Contols.CheckBox { Content = "לצבוע גם \"מגבלות בנייה ופיתוח\" (996)" };
         private readonly Contols.RadioButton split = new Contols.RadioButton { GroupName = "planLayers" };
         private readonly Contols.RadioButton single = new Contols.RadioButton { GroupName = "planLayers" };
         private readonly List<Contols.RadioButton> intervals = new List<Contols.RadioButton>();
@@ -257,7 +257,7 @@ namespace Ralvenor.Plugin
                 stack.Children.Add(row);
                 texts.Click += delegate { Refresh(); };
                 yeud.Margin = new Wpf.Thickness(24, 0, 0, 8);
-                foreach (Wpf.UIElement b in new Wpf.UIElement[] { texts, yeud, planBlock, finalOnly, c996 })
+                foreach (Wpf.UIElement b in new Wpf.UIElement[] { texts, yeud, planBlock, finalOnly, include996 })
                     stack.Children.Add(b);
                 stack.Children.Add(Theme.Note(
                     "תוכניות חדשות מצוירות מעל ישנות והצבע אטום: מה שרואים הוא המצב שבתוקף. " +
@@ -568,7 +568,7 @@ namespace Ralvenor.Plugin
             yeud.IsChecked = o.Yeud;
             planBlock.IsChecked = o.PlanBlock;
             finalOnly.IsChecked = o.FinalOnly;
-            c996.IsChecked = o.Include996;
+            include996.IsChecked = o.Include996;
             (o.SplitLayers ? split : single).IsChecked = true;
             // Each interval button's Tag holds its step as a boxed int. 0 stands for automatic.
             foreach (var b in intervals) b.IsChecked = (int)(b.Tag ?? 0) == o.Interval;
@@ -600,7 +600,7 @@ namespace Ralvenor.Plugin
             o.Texts = texts.IsChecked == true; o.Yeud = yeud.IsChecked == true;
             o.PlanBlock = planBlock.IsChecked == true;
             o.FinalOnly = finalOnly.IsChecked == true;
-            o.Include996 = c996.IsChecked == true;
+            o.Include996 = include996.IsChecked == true;
             o.SplitLayers = split.IsChecked == true;
             // With no interval button checked the value is 0, the same value the automatic button
             // carries.
@@ -648,12 +648,10 @@ namespace Ralvenor.Plugin
             Dictionary<string, object> body;
             if (kind.IsPlans)
             {
-                // This local chosen is the list of ticked rows. It hides the counter TextBlock
-                // field of the same name.
-                var chosen = rows.Where(r => r.use.IsChecked == true).ToList();
+                var ticked = rows.Where(r => r.use.IsChecked == true).ToList();
                 body = MapImport.PlansImport(options, searchPoint,
-                    chosen.Select(r => r.plan.Number).ToList(),
-                    chosen.Where(r => r.fill.IsChecked != true).Select(r => r.plan.Number).ToList(),
+                    ticked.Select(r => r.plan.Number).ToList(),
+                    ticked.Where(r => r.fill.IsChecked != true).Select(r => r.plan.Number).ToList(),
                     installId, out problem);
                 if (body == null) { Say(problem, true); return; }
             }
