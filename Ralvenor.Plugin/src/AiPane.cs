@@ -1176,7 +1176,7 @@ namespace Ralvenor.Plugin
                 Done();
                 return;
             }
-            string secret = null;
+            string tokenFile = null;
             bool agyRule = false, retry = false;
             int mine = generation;
             Process proc = null;
@@ -1189,13 +1189,13 @@ namespace Ralvenor.Plugin
                 // a token file or a working directory.
                 string dir = Path.Combine(Path.GetTempPath(), "ralvenor-ai-" + Process.GetCurrentProcess().Id);
                 Directory.CreateDirectory(dir);
-                secret = Path.Combine(dir, "token");
+                tokenFile = Path.Combine(dir, "token");
                 // The bridge token reaches the MCP process through a file in this per-process
                 // folder, not on the command line. The finally block deletes it however the run
                 // ends.
-                File.WriteAllText(secret, bridge.Token);
+                File.WriteAllText(tokenFile, bridge.Token);
                 string mcp = McpExe();
-                Launch l = Ai.Build(p, text, turns, conversation, fallback, mcp, bridge.Port, secret, dir);
+                Launch l = Ai.Build(p, text, turns, conversation, fallback, mcp, bridge.Port, tokenFile, dir);
                 if (l.ConfigPath != null) File.WriteAllText(l.ConfigPath, l.ConfigJson);
 
                 // Antigravity gets its approval rule and its MCP registration only around this run.
@@ -1207,7 +1207,7 @@ namespace Ralvenor.Plugin
                     Ai.AllowAgy(Ai.AgySettings);
                     // The registration is given up to 30 seconds (30 * 1000 ms). Its result is not
                     // checked; a failed registration shows up in the run itself.
-                    Spawn.Run(program, Ai.AgyRegister(mcp, bridge.Port, secret), 30 * 1000);
+                    Spawn.Run(program, Ai.AgyRegister(mcp, bridge.Port, tokenFile), 30 * 1000);
                 }
 
                 KeyValuePair<string, string> cmdline = Spawn.CommandLine(program, l.Args);
@@ -1310,7 +1310,7 @@ namespace Ralvenor.Plugin
                 // own, so one step's failure cannot skip the next.
                 if (agyRule) { try { Spawn.Run(program, new List<string> { "mcp", "remove", "ralvenor" }, 30 * 1000); } catch (Exception ex) { Log.Write("ai: agy mcp remove " + ex.Message); } }
                 if (agyRule) { try { Ai.RemoveAgyRule(Ai.AgySettings); } catch (Exception ex) { Log.Write("ai: agy rule " + ex.Message); } }
-                if (secret != null) { try { File.Delete(secret); } catch { } }
+                if (tokenFile != null) { try { File.Delete(tokenFile); } catch { } }
                 proc?.Dispose();
             }
             // The retry runs only after the finally block, so the token file, the MCP registration

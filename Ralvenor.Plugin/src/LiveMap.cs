@@ -381,19 +381,19 @@ namespace Ralvenor.Plugin
                 win => PickPoint(ed, win, "בחרו נקודה: כל התוכניות שחלות עליה יימצאו: ");
 
             Func<Dictionary<string, object?>, object?> fetch = body => Ralvenor.Core.Api.Import(kind, body, install);
-            var win_ = new ImportWindow(kind, options, Dark(), layers, view, markArea, pickPoint, fetch, install);
+            var dialog = new ImportWindow(kind, options, Dark(), layers, view, markArea, pickPoint, fetch, install);
             // A cancelled dialog or one with no answer leaves the stored options untouched.
-            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(win_) != true || win_.Answer == null) return;
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(dialog) != true || dialog.Answer == null) return;
             // Options are remembered only after a dialog that returned an answer.
-            P.Settings.Set(settingKey, Ralvenor.Core.Json.Write(win_.Options.ToJson()));
+            P.Settings.Set(settingKey, Ralvenor.Core.Json.Write(dialog.Options.ToJson()));
 
             Ralvenor.Core.MapAnswer answer;
-            try { answer = Ralvenor.Core.MapAnswer.Parse(win_.Answer); }
+            try { answer = Ralvenor.Core.MapAnswer.Parse(dialog.Answer); }
             catch (Exception e) { P.Log.Write("import: bad answer " + e.Message); Ui.Message("התשובה מהשרת לא תקינה."); return; }
 
             // The window already closed, so a drawing failure is reported instead of escaping.
             Ralvenor.Core.DrawResult result;
-            try { result = MapDrawCore.Draw(doc.Database, kind, win_.Options, answer, Dark()); }
+            try { result = MapDrawCore.Draw(doc.Database, kind, dialog.Options, answer, Dark()); }
             catch (Exception e) { P.Log.Write("import: draw failed: " + e); Ui.Message("הייבוא לא הצליח: " + e.Message); return; }
 
             P.Log.Write("import: " + kind.Command + " drew " + result.Count + " objects, " + result.Failed
