@@ -14,8 +14,7 @@ using Autodesk.AutoCAD.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Db = Autodesk.AutoCAD.DatabaseServices;
-using DW = System.Windows.Controls;
-using P = Ralvenor.Core;
+using Controls = System.Windows.Controls;
 
 // The live map: a palette beside the drawing with a real map (GovMap or Google) that
 // follows the drawing's view, with a button to fetch a drawn point and centre on it.
@@ -42,7 +41,7 @@ namespace Ralvenor.Plugin
                 set.Visible = true;
                 // Docking can throw; the palette then stays floating and visible.
                 try { set.Dock = DockSides.Right; }
-                catch (Exception e) { P.Log.Write("livemap: dock " + e.Message); }
+                catch (Exception e) { Core.Log.Write("livemap: dock " + e.Message); }
             }
             set.Visible = true;
             // ViewCenter may be null, and then the pane keeps its point or falls back to the saved
@@ -65,9 +64,9 @@ namespace Ralvenor.Plugin
             {
                 var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
                 var v = doc == null ? null : MapDraw.View(doc.Editor);
-                return v != null && P.MapImport.InIsrael(v[0], v[1]) ? new[] { v[0], v[1] } : null;
+                return v != null && Core.MapImport.InIsrael(v[0], v[1]) ? new[] { v[0], v[1] } : null;
             }
-            catch (Exception e) { P.Log.Write("livemap: view " + e.Message); return null; }
+            catch (Exception e) { Core.Log.Write("livemap: view " + e.Message); return null; }
         }
 
         // Lets the user pick a point on the drawing and centres the pane on it.
@@ -77,7 +76,7 @@ namespace Ralvenor.Plugin
             if (doc == null || pane == null) return;
             var pick = MapDraw.PickPoint(doc.Editor, null, "בחרו נקודה להצגה במפה החיה: ");
             if (pick == null) return;
-            if (!P.MapImport.InIsrael(pick[0], pick[1]))
+            if (!Core.MapImport.InIsrael(pick[0], pick[1]))
             {
                 pane.Line("הנקודה לא במקום בישראל ברשת ישראל (ITM, מטרים).", error:true);
                 return;
@@ -86,11 +85,11 @@ namespace Ralvenor.Plugin
         }
     }
 
-    sealed class MapPane : DW.UserControl
+    sealed class MapPane : Controls.UserControl
     {
-        readonly DW.RadioButton gov, google;
-        readonly DW.TextBlock line;
-        readonly DW.Grid host;                 // the web view lives here
+        readonly Controls.RadioButton gov, google;
+        readonly Controls.TextBlock line;
+        readonly Controls.Grid host;                 // the web view lives here
         WebView2? web;
         bool noRuntime;
         double[]? point;                       // Israel Grid metres
@@ -98,15 +97,15 @@ namespace Ralvenor.Plugin
 
         public MapPane(bool dark)
         {
-            gov = new DW.RadioButton { Content = "GovMap", GroupName = "site" };
-            google = new DW.RadioButton { Content = "Google", GroupName = "site" };
-            line = new DW.TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
-            host = new DW.Grid();
+            gov = new Controls.RadioButton { Content = "GovMap", GroupName = "site" };
+            google = new Controls.RadioButton { Content = "Google", GroupName = "site" };
+            line = new Controls.TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+            host = new Controls.Grid();
             FlowDirection = FlowDirection.RightToLeft;
             FontFamily = new FontFamily("Segoe UI");
             FontSize = 13;
             Retheme(dark);
-            (P.Settings.Get("liveMapSite") == "google" ? google : gov).IsChecked = true;
+            (Core.Settings.Get("liveMapSite") == "google" ? google : gov).IsChecked = true;
 
             foreach (var r in new[] { gov, google })
             {
@@ -114,14 +113,14 @@ namespace Ralvenor.Plugin
                 // Keep the choice: an integrator picks their site and forgets about it.
                 r.Checked += (s, e) =>
                 {
-                    P.Settings.Set("liveMapSite", google.IsChecked == true ? "google" : "govmap");
+                    Core.Settings.Set("liveMapSite", google.IsChecked == true ? "google" : "govmap");
                     Go();
                 };
             }
 
-            var centerBtn = new DW.Button { Content = "סנכרון למרכז המסך", Margin = new Thickness(0, 0, 6, 6) };
-            var pickBtn = new DW.Button { Content = "בחירת נקודה בשרטוט", Margin = new Thickness(0, 0, 6, 6) };
-            var browser = new DW.Button { Content = "פתיחה בדפדפן", Margin = new Thickness(0, 0, 6, 6) };
+            var centerBtn = new Controls.Button { Content = "סנכרון למרכז המסך", Margin = new Thickness(0, 0, 6, 6) };
+            var pickBtn = new Controls.Button { Content = "בחירת נקודה בשרטוט", Margin = new Thickness(0, 0, 6, 6) };
+            var browser = new Controls.Button { Content = "פתיחה בדפדפן", Margin = new Thickness(0, 0, 6, 6) };
             foreach (var b in new[] { centerBtn, pickBtn, browser })
             {
                 b.MinWidth = 0;
@@ -138,17 +137,17 @@ namespace Ralvenor.Plugin
             pickBtn.Click += (s, e) => Ui.AcadDoc()?.SendStringToExecute("_RALVENOR_LIVEMAP_PICK ", true, false, false);
             browser.Click += (s, e) => { if (Url() is string u) Open(u); };
 
-            var controls = new DW.StackPanel { Margin = new Thickness(10, 10, 10, 8) };
+            var controls = new Controls.StackPanel { Margin = new Thickness(10, 10, 10, 8) };
             // Wrapped, so a narrow palette does not clip the radio pair.
-            var sites = new DW.WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            var sites = new Controls.WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             sites.Children.Add(gov);
             sites.Children.Add(google);
             controls.Children.Add(sites);
-            var buttons = new DW.WrapPanel();
+            var buttons = new Controls.WrapPanel();
             foreach (var b in new[] { centerBtn, pickBtn, browser }) buttons.Children.Add(b);
             controls.Children.Add(buttons);
             controls.Children.Add(line);
-            var dock = new DW.DockPanel();
+            var dock = new Controls.DockPanel();
             DockPanel.SetDock(controls, Dock.Top);
             dock.Children.Add(controls);
             dock.Children.Add(host);
@@ -183,7 +182,7 @@ namespace Ralvenor.Plugin
                 // Stored as whole metres in invariant culture, so a comma decimal separator cannot
                 // break the split on ','. For example, 178500.4 and 665000.6 are saved as
                 // "178500,665001".
-                P.Settings.Set("liveMapPoint", p[0].ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "," + p[1].ToString("0", System.Globalization.CultureInfo.InvariantCulture));
+                Core.Settings.Set("liveMapPoint", p[0].ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "," + p[1].ToString("0", System.Globalization.CultureInfo.InvariantCulture));
             }
             // A null p keeps the current point; only when there is none yet does the saved one
             // load.
@@ -195,19 +194,19 @@ namespace Ralvenor.Plugin
         // drawing whose view is not a place in Israel.
         static double[]? Saved()
         {
-            var s = P.Settings.Get("liveMapPoint")?.Split(',');
+            var s = Core.Settings.Get("liveMapPoint")?.Split(',');
             // Anything other than exactly two numbers inside Israel counts as no saved point.
             return s != null && s.Length == 2
                 && double.TryParse(s[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)
                 && double.TryParse(s[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y)
-                && P.MapImport.InIsrael(x, y) ? new[] { x, y } : null;
+                && Core.MapImport.InIsrael(x, y) ? new[] { x, y } : null;
         }
 
         string? Url() => point == null
             ? null
             : google.IsChecked == true
-                ? P.Geo.GoogleUrl(point[0], point[1])
-                : P.Geo.GovMapUrl(point[0], point[1]);
+                ? Core.Geo.GoogleUrl(point[0], point[1])
+                : Core.Geo.GovMapUrl(point[0], point[1]);
 
         // Show the map. No runtime means one message, then the browser.
         async void Go()
@@ -216,7 +215,7 @@ namespace Ralvenor.Plugin
             if (url == null)
             {
                 host.Children.Clear();
-                host.Children.Add(new DW.TextBlock { Text = "בחרו נקודה בשרטוט", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FontSize = 15 });
+                host.Children.Add(new Controls.TextBlock { Text = "בחרו נקודה בשרטוט", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FontSize = 15 });
                 Line(null, error:false);
                 return;
             }
@@ -228,7 +227,7 @@ namespace Ralvenor.Plugin
             {
                 // No runtime, no DLL, or no WebView2 in the palette: the map still opens,
                 // in the browser.
-                P.Log.Write("livemap: no WebView2 (" + e.GetType().Name + " " + e.Message + "), opening the browser");
+                Core.Log.Write("livemap: no WebView2 (" + e.GetType().Name + " " + e.Message + "), opening the browser");
                 // After a failure, every later Go skips straight to the browser because noRuntime
                 // stays set.
                 init = null;
@@ -247,11 +246,11 @@ namespace Ralvenor.Plugin
                 if (!host.Children.Contains(web)) { host.Children.Clear(); host.Children.Add(web); }
                 web!.CoreWebView2.Navigate(Url() ?? url);
                 Line(null, error:false);
-                P.Log.Write("livemap: " + (google.IsChecked == true ? "google" : "govmap"));
+                Core.Log.Write("livemap: " + (google.IsChecked == true ? "google" : "govmap"));
             }
             catch (Exception e)
             {
-                P.Log.Write("livemap: navigate " + e.Message);
+                Core.Log.Write("livemap: navigate " + e.Message);
                 Open(url);
             }
         }
@@ -263,7 +262,7 @@ namespace Ralvenor.Plugin
             // WebView2Loader.dll is native and sits beside the plugin; tell the environment
             // where to find it.
             try { CoreWebView2Environment.SetLoaderDllFolderPath(folder); }
-            catch (Exception e) { P.Log.Write("livemap: loader path " + e.Message); }
+            catch (Exception e) { Core.Log.Write("livemap: loader path " + e.Message); }
             // The probe throws when Edge (WebView2) is not installed.
             CoreWebView2Environment.GetAvailableBrowserVersionString();
             // The browser's data goes under the user's local application data, not beside
@@ -291,13 +290,13 @@ namespace Ralvenor.Plugin
             // Only absolute http or https addresses reach the shell; anything else is logged and
             // dropped.
             if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps))
-            { P.Log.Write("livemap: blocked a link that is not a web page"); return; }
+            { Core.Log.Write("livemap: blocked a link that is not a web page"); return; }
             if (noRuntime)
                 Line("רכיב התצוגה של Edge (WebView2) חסר במחשב, ולכן המפה נפתחה בדפדפן.", error:true);
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Exception e)
             {
-                P.Log.Write("livemap: browser " + e.Message);
+                Core.Log.Write("livemap: browser " + e.Message);
                 // The address is shown so the user can still copy it by hand.
                 Line("לא הצלחתי לפתוח את הדפדפן. הכתובת: " + url, error:true);
             }
@@ -350,12 +349,12 @@ namespace Ralvenor.Plugin
             if (doc == null) return;
             var ed = doc.Editor;
             var settingKey = "import:" + kind.Command;
-            Ralvenor.Core.Json.TryParse(P.Settings.Get(settingKey) ?? "", out var stored);
+            Ralvenor.Core.Json.TryParse(Core.Settings.Get(settingKey) ?? "", out var stored);
             var options = Ralvenor.Core.ImportOptions.FromJson(kind, stored);
-            var install = P.Settings.InstallId();
+            var install = Core.Settings.InstallId();
             var view = View(ed);
             // A plans import starts at the view centre, but only when that centre is in Israel.
-            if (kind.IsPlans && view != null && P.MapImport.InIsrael(view[0], view[1]))
+            if (kind.IsPlans && view != null && Core.MapImport.InIsrael(view[0], view[1]))
                 options.Point = new[] { view[0], view[1] };
             List<string> layers;
             // Read-only, just to list the layer names for the dialog.
@@ -385,18 +384,18 @@ namespace Ralvenor.Plugin
             // A cancelled dialog or one with no answer leaves the stored options untouched.
             if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(dialog) != true || dialog.Answer == null) return;
             // Options are remembered only after a dialog that returned an answer.
-            P.Settings.Set(settingKey, Ralvenor.Core.Json.Write(dialog.Options.ToJson()));
+            Core.Settings.Set(settingKey, Ralvenor.Core.Json.Write(dialog.Options.ToJson()));
 
             Ralvenor.Core.MapAnswer answer;
             try { answer = Ralvenor.Core.MapAnswer.Parse(dialog.Answer); }
-            catch (Exception e) { P.Log.Write("import: bad answer " + e.Message); Ui.Message("התשובה מהשרת לא תקינה."); return; }
+            catch (Exception e) { Core.Log.Write("import: bad answer " + e.Message); Ui.Message("התשובה מהשרת לא תקינה."); return; }
 
             // The window already closed, so a drawing failure is reported instead of escaping.
             Ralvenor.Core.DrawResult result;
             try { result = MapDrawCore.Draw(doc.Database, kind, dialog.Options, answer, Dark()); }
-            catch (Exception e) { P.Log.Write("import: draw failed: " + e); Ui.Message("הייבוא לא הצליח: " + e.Message); return; }
+            catch (Exception e) { Core.Log.Write("import: draw failed: " + e); Ui.Message("הייבוא לא הצליח: " + e.Message); return; }
 
-            P.Log.Write("import: " + kind.Command + " drew " + result.Count + " objects, " + result.Failed
+            Core.Log.Write("import: " + kind.Command + " drew " + result.Count + " objects, " + result.Failed
                 + " fills failed, " + result.StripesSkipped + " stripes skipped"
                 + (result.Plans.Count > 0 ? ", plans " + string.Join(",", result.Plans) : ""));
             // Zooms only when the server sent a bounding box.
@@ -411,7 +410,7 @@ namespace Ralvenor.Plugin
             var text = string.Join("\n", lines) + (warnings.Count > 0 ? "\n\n" + string.Join("\n", warnings) : "");
             // The command line shows a single line, so line breaks become spaces.
             ed.WriteMessage("\nParametriCAD: " + text.Replace("\n", " ") + "\n");
-            P.Log.Write("import: message " + text.Replace("\n", " "));
+            Core.Log.Write("import: message " + text.Replace("\n", " "));
             // Every result goes to the command line; plans, warnings, empty results and
             // failures also get the modal.
             if (kind.IsPlans || warnings.Count > 0 || answer.Count == 0 || result.Failed > 0 || result.StripesSkipped > 0) Ui.Message(text);
