@@ -26,8 +26,8 @@ namespace AutoCAD.StandIn
         static int untitled;
         static Dictionary<string, string> aliases;
 
-        /// <summary>AutoCAD's support folder here: acad.pgp and acadiso.lin, beside the program.</summary>
-        public static string SupportDir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Support");
+        /// <summary>AutoCAD's support folder here: acad.pgp and acadiso.lin, beside this stand-in's DLL.</summary>
+        public static string SupportDir => Path.Combine(Path.GetDirectoryName(typeof(Session).Assembly.Location), "Support");
 
         /// <summary>Set once nothing more will be typed: a prompt still waiting is then cancelled.</summary>
         public static bool EndOfInput { get; set; }
